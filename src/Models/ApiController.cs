@@ -1,0 +1,31 @@
+using PelsaRel.ApiClient;
+
+namespace PelsaRel.Models
+{
+    public class ApiController
+    {
+        private static ApiController instance;
+        protected ApiController()
+        {
+            ApiClient = new ApiClientHandler( @"https://api.updater.example" );
+        }
+
+        public static ApiController Instance
+        {
+            get
+            {
+                var cot = instance ?? new ApiController();
+                instance = cot;
+
+                return cot;
+            }
+        }
+
+        public ApiClientHandler ApiClient { get; }
+
+        public string GetStatus()
+        {
+            return ApiClient.ApiEstaOnline() ? Constantes.ApiStatus.Online : Constantes.ApiStatus.Offline;
+        }
+    }
+}

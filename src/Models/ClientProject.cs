@@ -1,0 +1,84 @@
+using PelsaRel.Enums;
+using PelsaRel.Models.ClientProjects;
+using System;
+using BaseProject = PelsaRel.Constantes.ClientProjectsTypes;
+
+namespace PelsaRel.Models
+{
+    public class ClientProject
+    {
+        public string ClientProjectID { get; private set; }
+        public string ProjectID { get; private set; }
+        public string DirectoryPath { get; private set; }
+        public string DataBase { get; private set; }
+        public string CurrentVersion { get; private set; }
+        public DateTime LastUpdate { get; private set; }
+        public ClientProject OriginalState { get; protected set; }
+        public Boolean Status { get; set; }
+
+        public Int32 Priority => BaseProject.GetType( ProjectID ).Priority;
+
+        public virtual void SaveState()
+        {
+            OriginalState = new ClientProject();
+
+            OriginalState.SetClientProjectID( ClientProjectID );
+            OriginalState.SetProjectID( ProjectID );
+            OriginalState.SetDirectoryPath( DirectoryPath );
+            OriginalState.SetDataBase( DataBase );
+            OriginalState.SetCurrentVersion( CurrentVersion );
+            OriginalState.SetLastUpdate( LastUpdate );
+        }
+
+        public ClientProject SetClientProjectID( String value )
+        {
+            ClientProjectID = value;
+            return this;
+        }
+
+        public ClientProject SetProjectID( String value )
+        {
+            ProjectID = value;
+            return this;
+        }
+
+        public ClientProject SetDirectoryPath( String value )
+        {
+            DirectoryPath = value;
+            return this;
+        }
+
+        public ClientProject SetDataBase( String value )
+        {
+            DataBase = value;
+            return this;
+        }
+
+        public ClientProject SetCurrentVersion( String value )
+        {
+            CurrentVersion = value;
+            return this;
+        }
+
+        public ClientProject SetLastUpdate( DateTime value )
+        {
+            LastUpdate = value;
+            return this;
+        }
+
+        public ClientProject SetStatus( Boolean value )
+        {
+            Status = value;
+            return this;
+        }
+
+        public Boolean IsProjectType( ProjectTypes type )
+            => BaseProject.GetType( ProjectID ).Type.Equals( type );
+
+        public Boolean IsCertificateExpired()
+            => (GetType().Name == nameof( APIClientProject )) && !CertificateController.IsUpdated( (this as APIClientProject).SubdomainPort );
+
+        public Boolean IsDepracated()
+            => BaseProject.GetType( ProjectID )?.Deprecated ?? false;
+    }
+}
