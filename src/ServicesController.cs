@@ -149,7 +149,7 @@ namespace PelsaRel
                     LogsCyviRel.Write(LogLevels.Information, 
                         fullServiceName, 
                         LogTypesService.Start,
-                        null);
+                        (string[])null);
                 }
             }
             catch (Exception ex)
@@ -195,7 +195,7 @@ namespace PelsaRel
                     LogsCyviRel.Write(LogLevels.Error,
                         fullServiceName, 
                         LogTypesService.StopError,
-                        null);
+                        (string[])null);
 
                     throw new System.TimeoutException("Não foi possível parar o serviço '" + fullServiceName + ".'" + "\nStatus do serviço: StopPending.");
                 }
@@ -204,7 +204,7 @@ namespace PelsaRel
                     LogsCyviRel.Write(LogLevels.Information,
                         fullServiceName, 
                         LogTypesService.ServiceStopped,
-                        null);
+                        (string[])null);
                 }
             }
         }
@@ -233,7 +233,7 @@ namespace PelsaRel
                     LogsCyviRel.Write(LogLevels.Information, 
                         serviceName, 
                         LogTypesService.Install,
-                        null);
+                        (string[])null);
 
                     // Start is called with the full name and no instance, so the suffix is not
                     // added a second time.
@@ -245,7 +245,7 @@ namespace PelsaRel
                 LogsCyviRel.Write(LogLevels.Error, 
                     serviceName, 
                     LogTypesService.InstallError,
-                    null);
+                    (string[])null);
 
                 // Rethrowing a new exception keeps only the message and drops the original type
                 // and stack trace.
@@ -267,7 +267,7 @@ namespace PelsaRel
                 LogsCyviRel.Write(LogLevels.Information, 
                     serviceName, 
                     LogTypesService.Uninstall,
-                    null);
+                    (string[])null);
 
                 UninstallServiceCommand(serviceName, instanceName);
             }

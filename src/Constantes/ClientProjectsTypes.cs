@@ -170,9 +170,9 @@ namespace PelsaRel.Constantes
         /// Shares the "portalservice" backup directory with PORTAL, so both back up to the same
         /// folder.
         /// </summary>
-        public static readonly ClientProjectsTypes PORTAL_NEW = new("portal-service-new", "Portal do cliente (Novo)", ProjectTypes.INTEGRA_CHILD, "PortalVersion.txt", "portal-service-new", 2).SetDirectoryName("portalservice");
-        public static readonly ClientProjectsTypes GESTOR_ONLINE = new("DashBoard", "Gestor Online", ProjectTypes.INTEGRA_CHILD, "DashboardVersion.txt", "dashboard", 3).SetDeprecated();
-        public static readonly ClientProjectsTypes GERADOR_RELATORIOS = new("GeradorRelatorio", "Gerador de Relatórios", ProjectTypes.INTEGRA_CHILD, "GeradorRelatorioVersion.txt", "gerador-relatorio", 4).SetDeprecated();
+        public static readonly ClientProjectsTypes PORTAL_NEW = new ClientProjectsTypes("portal-service-new", "Portal do cliente (Novo)", ProjectTypes.INTEGRA_CHILD, "PortalVersion.txt", "portal-service-new", 2).SetDirectoryName("portalservice");
+        public static readonly ClientProjectsTypes GESTOR_ONLINE = new ClientProjectsTypes("DashBoard", "Gestor Online", ProjectTypes.INTEGRA_CHILD, "DashboardVersion.txt", "dashboard", 3).SetDeprecated();
+        public static readonly ClientProjectsTypes GERADOR_RELATORIOS = new ClientProjectsTypes("GeradorRelatorio", "Gerador de Relatórios", ProjectTypes.INTEGRA_CHILD, "GeradorRelatorioVersion.txt", "gerador-relatorio", 4).SetDeprecated();
         public static readonly ClientProjectsTypes MOBILE_WEB_API = new("WebApiMobile", "API Integração", ProjectTypes.API, "WebApiMobileVersion.txt", "web-api-mobile", 5);
         /// <summary>
         /// This is the only type that sets Services, NamesExe and a shortcut; all the others leave

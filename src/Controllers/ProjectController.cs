@@ -11,7 +11,7 @@ namespace PelsaRel.Controllers
     {
         public static bool TestarConfiguracaoProjeto(ClientProject project, Server server)
         {
-            ClientProjectType projectType = ClientProjectsTypes.GetType(project.ProjectID);
+            ClientProjectsTypes projectType = ClientProjectsTypes.GetType(project.ProjectID);
 
             return projectType.Type switch
             {

@@ -6,7 +6,7 @@ namespace PelsaRel.Enums
     /// </summary>
     public enum ProjectTypes
     {
-        DLL, SERVICE, API, DEFAULT, INTEGRA_CHILD, SETUPEXE, DESKTOP_APPLICATION
+        DLL, SERVICE, API, DEFAULT, INTEGRA_CHILD, SETUPEXE, DESKTOP_APPLICATION, SERVICEUPDATER
 
     }
 }

@@ -19,7 +19,7 @@ namespace PelsaRel.Handlers
         /// <returns>versão do projeto</returns>
         public string GetLastVersion(string projectName)
         {
-            var apiCommandOutput = ApiController.Instance.ApiClient.Projects(projectName).FirstOrDefault();
+            var apiCommandOutput = ApiController.Instance.ApiClient.Projects(new[] { projectName }).FirstOrDefault();
 
             if (apiCommandOutput == null){
 
@@ -88,7 +88,7 @@ namespace PelsaRel.Handlers
 
         public string GetFtpPath(string projectName)
         {
-            var apiCommandOutput = ApiController.Instance.ApiClient.Projects(projectName).FirstOrDefault();
+            var apiCommandOutput = ApiController.Instance.ApiClient.Projects(new[] { projectName }).FirstOrDefault();
 
             if (apiCommandOutput == null)
             {

@@ -1,7 +1,6 @@
 using PelsaRel.Constantes;
 using PelsaRel.Exceptions;
 using PelsaRel.Models.ClientProjects;
-using PelsaRel.Services;
 using IWshRuntimeLibrary;
 using System;
 using System.Diagnostics;
