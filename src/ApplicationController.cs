@@ -49,7 +49,7 @@ namespace PelsaRel
             return ServerController.GetServer(id);
         }
 
-        private System.Configuration.Configuration GetConfigurationManagerDefault()
+        internal static System.Configuration.Configuration GetConfigurationManagerDefault()
         {
             var configFile = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.BaseDirectory + "\\Application.config" };
             return ConfigurationManager.OpenMappedExeConfiguration(configFile, ConfigurationUserLevel.None);

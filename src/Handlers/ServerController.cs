@@ -249,13 +249,12 @@ namespace PelsaRel.Handlers
 
         public void UpdateServicesStatus(Server server)
         {
-            // Both flags are derived from the server's GuardianStatus and report true only when it
-            // equals SERVICE_RUNNING.
+            // Each flag is true only when its own service is SERVICE_RUNNING.
             ApiController.Instance.ApiClient.UpdateServicesStatus(
                 new UpdateServicesStatusInput()
                 .SetServerId(server.Id)
                 .SetGuardianStatus(server.GuardianStatus == ServiceStates.SERVICE_RUNNING)
-                .SetUpdaterStatus(server.GuardianStatus == ServiceStates.SERVICE_RUNNING));
+                .SetUpdaterStatus(server.UpdaterStatus == ServiceStates.SERVICE_RUNNING));
         }
 
         public void RemoveDatabase(string serverId, string dataBaseId)

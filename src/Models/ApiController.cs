@@ -7,7 +7,7 @@ namespace PelsaRel.Models
         private static ApiController instance;
         protected ApiController()
         {
-            ApiClient = new ApiClientHandler( @"https://api.updater.example" );
+            ApiClient = new ApiClientHandler(ApplicationController.GetConfigurationManagerDefault().AppSettings.Settings["api_url"]?.Value ?? @"https://api.updater.example");
         }
 
         public static ApiController Instance

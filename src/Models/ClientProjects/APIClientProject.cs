@@ -64,8 +64,8 @@ namespace PelsaRel.Models.ClientProjects
         /// <returns></returns>
         public APIClientProject SetSubdomainName(string value)
         {
-            // Throws on null because ToLower is called without a null check.
-            SubdomainName = value.ToLower();
+            // A project without subdomain keeps a null name.
+            SubdomainName = value?.ToLower();
             return this;
         }
 
@@ -119,7 +119,6 @@ namespace PelsaRel.Models.ClientProjects
             state.SetSiteName(SiteName);
             state.SetPort(Port);
             state.SetUseSubdomain(UseSubdomain);
-            // A null SubdomainName throws here, because SetSubdomainName lowercases its argument.
             state.SetSubdomainName(SubdomainName);
             state.SetSubdomainPort(SubdomainPort);
             state.SetCurrentHash(CurrentHash);
