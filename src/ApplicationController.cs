@@ -335,7 +335,7 @@ namespace PelsaRel
         {
             var fileInfo = new FileInfo(fileDirectory);
             var serverId = GetApplicationID();
-            var fileName = fileDirectory.Split('\\').LastOrDefault();
+            var fileName = fileDirectory.Split('\\', '/').LastOrDefault();
             var dataBaseId = fileName.Split('_').FirstOrDefault();
             var name = "backup/" + dataBaseId + "/" + fileName;
             B2UploadOutput file;

@@ -19,6 +19,7 @@ namespace PelsaRel.ApiClient
     public class B2ClientHandler
     {
         private const string BaseUrlBackBlaze = "https://api.backblazeb2.com";
+        private readonly string baseUrl = ApplicationController.GetConfigurationManagerDefault().AppSettings.Settings["b2_url"]?.Value ?? BaseUrlBackBlaze;
         private const string AuthorizationResource = "/b2api/v2/b2_authorize_account";
         private const string GetUploadUrlResource = "/b2api/v2/b2_get_upload_url";
         private const string GetPartUploadUrlResource = "/b2api/v2/b2_get_upload_part_url";
@@ -58,7 +59,7 @@ namespace PelsaRel.ApiClient
             var request = new HttpRequestMessage
             {
                 Method = HttpMethod.Get,
-                RequestUri = new Uri($"{BaseUrlBackBlaze}{AuthorizationResource}")
+                RequestUri = new Uri($"{baseUrl}{AuthorizationResource}")
             };
 
             request.Headers.TryAddWithoutValidation("Authorization", $"Basic {_credential}");
@@ -130,8 +131,7 @@ namespace PelsaRel.ApiClient
             };
 
             request.Headers.TryAddWithoutValidation("Authorization", uploadUrl.Token);
-            // The stored name is the local file name, not input.FileName.
-            request.Headers.Add("X-Bz-File-Name", fileInfo.Name);
+            request.Headers.Add("X-Bz-File-Name", input.FileName);
             request.Headers.Add("X-Bz-Content-Sha1", fileSha1);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
             request.Content.Headers.ContentLength = fileBytes.Length;

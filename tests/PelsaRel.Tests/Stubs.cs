@@ -29,7 +29,7 @@ namespace PelsaRel.Tests
             api = Start(Path.Combine(Root, "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe"), port + " \"" + Path.Combine(DataFolder, "api") + "\"");
             WaitForPort(port);
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Application.config"),
-                $"<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings><add key=\"api_url\" value=\"{ApiUrl}\" /></appSettings></configuration>");
+                $"<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings><add key=\"api_url\" value=\"{ApiUrl}\" /><add key=\"b2_url\" value=\"{ApiUrl}\" /></appSettings></configuration>");
             Catalog(new JArray());
             ApplicationController.Instancia.SaveServer(new DataBase("127.0.0.1,1", "loja", "sa", "senha", new[] { 1, 2 }));
         }
