@@ -234,7 +234,7 @@ namespace PelsaRel.Controllers
 
                 foreach (string file in files)
                 {
-                    string filename = file.Substring(file.LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string filename = Path.GetFileName(file);
                     
                     //caso o arquivo não esteja na lista de ignorados, remove na nova aplicação e substitui pelo novo
                     if (!ignoredFiles.Contains(filename))
@@ -243,7 +243,7 @@ namespace PelsaRel.Controllers
 
                 foreach (string dir in dirs)
                 {
-                    string dirName = dir.Substring(dir.LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string dirName = Path.GetFileName(dir);
 
                     //Pula a pasta se ela estiver na lista de ignorados
                     if (ignoredFiles.Any(igf => igf == @"\" + dirName))
@@ -308,13 +308,13 @@ namespace PelsaRel.Controllers
 
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string filename = files[i].Substring(files[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string filename = Path.GetFileName(files[i]);
                     File.Copy(GetPath(PathTypes.DOWNLOAD, projectName) + @"\" + filename, destPath + @"\" + filename, overwrite: true);
                 }
 
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    string dirName = dirs[i].Substring(dirs[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string dirName = Path.GetFileName(dirs[i]);
                     MoveDirectory(GetPath(PathTypes.DOWNLOAD, projectName) + @"\" + dirName, destPath + @"\" + dirName);
                 }
 
@@ -371,14 +371,14 @@ namespace PelsaRel.Controllers
 
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string filename = files[i].Substring(files[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string filename = Path.GetFileName(files[i]);
                     File.Delete(path + @"\" + filename);
                     File.Copy(GetPath(PathTypes.BACKUP, folderName) + filename, path + @"\" + filename, overwrite: true);
                 }
 
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    string dirName = dirs[i].Substring(dirs[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string dirName = Path.GetFileName(dirs[i]);
                     Directory.Delete(path + @"\" + dirName, true);
                     MoveDirectory(GetPath(PathTypes.BACKUP, folderName) + @"\" + dirName, path + @"\" + dirName);
                 }
@@ -459,13 +459,13 @@ namespace PelsaRel.Controllers
 
                 for (int i = 0; i < files.Length; i++)
                 {
-                    string filename = files[i].Substring(files[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string filename = Path.GetFileName(files[i]);
                     File.Copy(origin + @"\" + filename, dest + @"\" + filename, overwrite: true);
                 }
 
                 for (int i = 0; i < dirs.Length; i++)
                 {
-                    string dirName = dirs[i].Substring(dirs[i].LastIndexOf(@"\", StringComparison.Ordinal) + 1);
+                    string dirName = Path.GetFileName(dirs[i]);
                     MoveDirectory(origin + @"\" + dirName, dest + @"\" + dirName);
                 }
             }

@@ -382,13 +382,13 @@ namespace PelsaRel.Handlers
                             {
                                 finishEvent(false, "Erro ao substituir arquivos");
                             }
-                            else if (!FilesController.ReplaceFiles(project.ProjectID
+                        }
+                        else if (!FilesController.ReplaceFiles(project.ProjectID
                                 , project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath())
                                 , ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
                             {
                                 finishEvent(false, "Erro ao substituir arquivos");
                             }
-                        }
 
                         progress.Invoke("Finalizando Instalação", 80);
                         if (!AfterUpdate(project))

@@ -87,7 +87,7 @@ namespace PelsaRel.Models
 
                 string output = process.StandardOutput.ReadToEnd();
 
-                return (!string.IsNullOrEmpty(output) || output.Contains("ERROR"));
+                return (!string.IsNullOrEmpty(output) && !output.Contains("ERROR"));
             }
             catch (Exception ex)
             {
@@ -107,7 +107,7 @@ namespace PelsaRel.Models
 
                 string output = process.StandardOutput.ReadToEnd();
 
-                return (!string.IsNullOrEmpty(output) || output.Contains("ERROR"));
+                return (!string.IsNullOrEmpty(output) && !output.Contains("ERROR"));
             }
             catch (Exception ex)
             {

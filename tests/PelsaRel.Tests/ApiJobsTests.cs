@@ -44,12 +44,14 @@ namespace PelsaRel.Tests
             Controller.AddProject(new DesktopApplicationProject("GRDesktop").SetDataBase(db));
 
             var reloaded = new ApplicationController().Server.Projects;
-            var mobile = reloaded.OfType<APIClientProject>().Single(p => p.ProjectID == "WebApiMobile");
+            var mobile = reloaded.OfType<APIClientProject>().Single(p => p.DirectoryPath == "C:\\sites\\mobile");
             Assert.Equal(("Mobile", 8080, true, "loja", 8443, "moni"), (mobile.SiteName, mobile.Port, mobile.UseSubdomain, mobile.SubdomainName, mobile.SubdomainPort, mobile.MoniAddress));
-            Assert.Null(reloaded.OfType<APIClientProject>().Single(p => p.ProjectID == "IntegraServiceWebApi").SubdomainName);
-            Assert.Single(reloaded.OfType<IntegraChildProject>());
-            Assert.Equal("loja1", reloaded.OfType<SetupExeProject>().Single().InstanceName);
+            Assert.Null(reloaded.OfType<APIClientProject>().Single(p => p.DirectoryPath == "C:\\sites\\integra").SubdomainName);
+            Assert.Single(reloaded.OfType<IntegraChildProject>(), p => p.DirectoryPath == "C:\\sites\\portal");
+            Assert.Equal("loja1", reloaded.OfType<SetupExeProject>().Single(p => p.DirectoryPath == "C:\\hub").InstanceName);
             Assert.Single(reloaded.OfType<DesktopApplicationProject>());
+            foreach (var project in reloaded.Where(p => p.DirectoryPath.StartsWith("C:") || p is DesktopApplicationProject))
+                Controller.RemoveProject(project);
         }
 
         [Fact]
@@ -139,10 +141,10 @@ namespace PelsaRel.Tests
         [Fact]
         public void J8_LatestVersionIsComparedAndUnknownProjectRefused()
         {
-            stubs.Catalog(new JArray(new JObject { ["projectId"] = "WebApiMobile", ["version"] = "1.10.0", ["file"] = "mobile.zip" }));
-            Assert.False(Controller.ProjectIsUpdated("WebApiMobile", "1.9.0"));
-            Assert.True(Controller.ProjectIsUpdated("WebApiMobile", "1.10.0"));
-            Assert.EndsWith("/files/mobile.zip", Controller.ProjectHandler.GetFtpPath("WebApiMobile"));
+            stubs.Publish("GeradorRelatorio", "1.10.0", ("GeradorRelatorioVersion.txt", "1.10.0"));
+            Assert.False(Controller.ProjectIsUpdated("GeradorRelatorio", "1.9.0"));
+            Assert.True(Controller.ProjectIsUpdated("GeradorRelatorio", "1.10.0"));
+            Assert.EndsWith("/files/GeradorRelatorio-1.10.0.zip", Controller.ProjectHandler.GetFtpPath("GeradorRelatorio"));
             var error = Assert.Throws<Exception>(() => Controller.ProjectHandler.GetLastVersion("Desconhecido"));
             Assert.Equal("O projeto não foi encontrado.", error.Message);
         }

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -23,14 +25,18 @@ namespace PelsaRel.Tests
 
         public Stubs()
         {
-            Directory.CreateDirectory(DataFolder);
+            Directory.CreateDirectory(Path.Combine(DataFolder, "api"));
             var port = FreePort();
             ApiUrl = "http://127.0.0.1:" + port;
             api = Start(Path.Combine(Root, "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe"), port + " \"" + Path.Combine(DataFolder, "api") + "\"");
             WaitForPort(port);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "WinTools", "bin", "tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("WINTOOLS_STATE", Path.Combine(DataFolder, "wintools.json"));
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Application.config"),
                 $"<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><appSettings><add key=\"api_url\" value=\"{ApiUrl}\" /><add key=\"b2_url\" value=\"{ApiUrl}\" /></appSettings></configuration>");
-            Catalog(new JArray());
+            Publish("CertificadoSSL", "A1B2C3D4E5F60718293A4B5C6D7E8F9012345678", ("sollanix.net.pfx", "pfx"));
+            foreach (var runtime in new Runtime[] { new RuntimeNet8(), new HostingBundle5(), new HostingBundle6(), new HostingBundle7() })
+                Microsoft.Win32.Registry.LocalMachine.CreateSubKey(runtime.RegistryPath).SetValue("Version", "8.0.10");
             ApplicationController.Instancia.SaveServer(new DataBase("127.0.0.1,1", "loja", "sa", "senha", new[] { 1, 2 }));
         }
 
@@ -38,7 +44,33 @@ namespace PelsaRel.Tests
 
         public JObject ServerState() => (JObject)State()["servers"][0];
 
-        public void Catalog(JArray entries) => File.WriteAllText(Path.Combine(DataFolder, "api", "catalog.json"), entries.ToString());
+        public JObject Tools() => JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "wintools.json")));
+
+        /// <summary>
+        /// Publishes a package in the API stand-in's catalog: a zip of the given files, or the one
+        /// file itself when its name does not end in a folder-less zip (certificates, setups).
+        /// </summary>
+        public void Publish(string projectId, string version, params (string Name, string Content)[] files)
+        {
+            var folder = Path.Combine(DataFolder, "api");
+            var package = projectId + "-" + version + ".zip";
+            if (files.Length == 1 && !files[0].Name.Contains("Version"))
+                package = projectId + "-" + files[0].Name;
+            File.Delete(Path.Combine(folder, package));
+            if (package.EndsWith(".zip"))
+                using (var zip = ZipFile.Open(Path.Combine(folder, package), ZipArchiveMode.Create))
+                    foreach (var file in files)
+                        using (var writer = new StreamWriter(zip.CreateEntry(file.Name).Open()))
+                            writer.Write(file.Content);
+            else
+                File.WriteAllText(Path.Combine(folder, package), files[0].Content);
+
+            var catalogFile = Path.Combine(folder, "catalog.json");
+            var catalog = File.Exists(catalogFile) ? JArray.Parse(File.ReadAllText(catalogFile)) : new JArray();
+            catalog.Where(e => (string)e["projectId"] == projectId).ToList().ForEach(e => e.Remove());
+            catalog.Add(new JObject { ["projectId"] = projectId, ["version"] = version, ["file"] = package });
+            File.WriteAllText(catalogFile, catalog.ToString());
+        }
 
         public static int FreePort()
         {

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using PelsaRel.Handlers;
+using PelsaRel.Models;
+using PelsaRel.Models.ClientProjects;
+using Xunit;
+
+namespace PelsaRel.Tests
+{
+    [Collection("stubs")]
+    public class IisJobsTests
+    {
+        private const string WebConfig = "<configuration>\n  <appSettings>\n    <add key=\"servidor\" value=\"S?\" />\n    <add key=\"database\" value=\"D?\" />\n    <add key=\"usuarioBanco\" value=\"U?\" />\n    <add key=\"senhaBanco\" value=\"P?\" />\n    <add key=\"conexaoMoni\" value=\"M?\" />\n  </appSettings>\n</configuration>\n";
+        private readonly Stubs stubs;
+        private ApplicationController Controller => ApplicationController.Instancia;
+        private string Database => Controller.Server.DataBases[0].Id;
+
+        public IisJobsTests(Stubs stubs)
+        {
+            this.stubs = stubs;
+            stubs.Publish("WebApiMobile", "2.0.0", ("WebApiMobileVersion.txt", "2.0.0"), ("Web.config", WebConfig), ("bin/Api.dll", "v2"));
+            stubs.Publish("IntegraServiceWebApi", "3.0.0", ("IntegraServiceWebApiVersion.txt", "3.0.0"), ("AppSettings.config.example", WebConfig.Replace("conexaoMoni", "conexaoBanco")), ("DllFuncoes/DLLFuncoesService.dll", "dll"));
+            stubs.Publish("OnPremises", "1.0.0", ("OnPremisesVersion.txt", "1.0.0"), ("OnPremisesInsideWorkerService.exe", "exe"));
+            stubs.Publish("portalservice", "4.0.0", ("PortalVersion.txt", "4.0.0"), ("index.html", "new"), ("img/logo.png", "new logo"));
+        }
+
+        private string Folder(string name) => stubs.DataFolder + "\\sites\\" + name + Guid.NewGuid().ToString("N").Substring(0, 6);
+
+        private static string Read(string folder, string file) => File.ReadAllText(folder + "\\" + file);
+
+        private JObject Site(string name) => (JObject)stubs.Tools()["Sites"].FirstOrDefault(s => (string)s["Name"] == name);
+
+        private List<int> Install(ClientProject project)
+        {
+            var done = new TaskCompletionSource<bool>();
+            var progress = new List<int>();
+            new ProjectHandlerFactory(Controller.Server, project).Install((ok, message) => done.TrySetResult(ok), (text, value) => progress.Add(value));
+            Assert.True(done.Task.Wait(30000) && done.Task.Result);
+            return progress;
+        }
+
+        private APIClientProject Installed(string projectId, string site, int port, string subdomain = null, int subdomainPort = 0)
+        {
+            var project = new APIClientProject(projectId, site, port, Folder(site)).SetUseSubdomain(subdomain != null).SetSubdomainName(subdomain).SetSubdomainPort(subdomainPort).SetMoniAddress("http://moni");
+            project.SetDataBase(Database);
+            Install(project);
+            return Controller.Server.Projects.OfType<APIClientProject>().Single(p => p.SiteName == site);
+        }
+
+        [Fact]
+        public void J10_ApiProjectsAreInstalledIntoIis()
+        {
+            var mobile = new APIClientProject("WebApiMobile", "Mobile10", 8010, Folder("mobile")).SetUseSubdomain(true).SetSubdomainName("loja10").SetSubdomainPort(8410).SetMoniAddress("http://moni");
+            mobile.SetDataBase(Database);
+            var progress = Install(mobile);
+            Assert.Equal(progress.OrderBy(p => p), progress);
+            Assert.Equal(100, progress.Last());
+
+            var config = Read(mobile.DirectoryPath, "Web.config");
+            Assert.Contains("key=\"servidor\" value=\"127.0.0.1,1\"", config);
+            Assert.Contains("key=\"database\" value=\"loja\"", config);
+            Assert.Contains("key=\"usuarioBanco\" value=\"sa\"", config);
+            Assert.DoesNotContain("P?", config);
+            Assert.Contains("value=\"http://moni\"", config);
+            Assert.Equal("v2", Read(mobile.DirectoryPath, "bin\\Api.dll"));
+
+            var site = Site("Mobile10");
+            Assert.Equal(new[] { "http/*:8010:", "https/*:8410:loja10.sites.example" }, site["Bindings"].Values<string>());
+            Assert.Equal("Mobile10", (string)site["AppPool"]);
+            var tools = stubs.Tools();
+            Assert.True((bool)tools["AppPools"].Single(p => (string)p["Name"] == "Mobile10")["Enable32Bit"]);
+            Assert.Contains(8010, tools["FirewallPorts"].Values<int>());
+            Assert.Equal("A1B2C3D4E5F60718293A4B5C6D7E8F9012345678", (string)tools["SslCerts"]["0.0.0.0:8410"]);
+            Assert.Equal("2.0.0", Controller.Server.Projects.Single(p => p.DirectoryPath == mobile.DirectoryPath).CurrentVersion);
+
+            var integra = Installed("IntegraServiceWebApi", "Integra10", 8011);
+            Assert.Contains("key=\"usuarioBanco\" value=\"" + PelsaRel.Functions.Encryption.AppSettingsCrypt("sa") + "\"", Read(integra.DirectoryPath, "AppSettings.config"));
+            Assert.Contains(stubs.Tools()["RegisteredDlls"].Values<string>(), d => d.EndsWith("DllFuncoes/DLLFuncoesService.dll"));
+
+            var onPremises = Installed("OnPremises", "OnPrem10", 0, "onprem10", 8412);
+            Assert.Equal(new[] { "https/*:8412:onprem10.sites.example" }, Site("OnPrem10")["Bindings"].Values<string>());
+            Assert.Contains("connectionString", Read(onPremises.DirectoryPath, "appsettings.Production.json"));
+            Assert.Contains(stubs.Tools()["Services"], s => (string)s["Name"] == "OnPremisesInsideWorkerService_OnPrem10");
+        }
+
+        [Fact]
+        public async Task J11_UpdateReplacesFilesKeepsIgnoredOnesAndRestartsTheSite()
+        {
+            var first = Installed("WebApiMobile", "Mobile11", 8020);
+            var second = Installed("WebApiMobile", "Mobile11b", 8021);
+            var config = Read(first.DirectoryPath, "Web.config");
+            stubs.Publish("WebApiMobile", "2.1.0", ("WebApiMobileVersion.txt", "2.1.0"), ("Web.config", "<configuration />"), ("bin/Api.dll", "v21"));
+
+            var done = new TaskCompletionSource<bool>();
+            new ProjectHandlerFactory(Controller.Server, first).Update((ok, message) => done.TrySetResult(ok));
+            Assert.True(await done.Task);
+            Assert.Equal("v21", Read(first.DirectoryPath, "bin\\Api.dll"));
+            Assert.Equal(config, Read(first.DirectoryPath, "Web.config"));
+
+            Assert.True(await new ProjectHandlerFactory(Controller.Server, second).UpdateAsync(default));
+            Assert.Equal("v21", Read(second.DirectoryPath, "bin\\Api.dll"));
+
+            var history = stubs.Tools()["History"].Values<string>().ToList();
+            Assert.True(history.FindLastIndex(h => h.EndsWith("STOP SITE Mobile11b")) < history.FindLastIndex(h => h.EndsWith("START SITE Mobile11b")));
+            Assert.Equal("Started", (string)Site("Mobile11")["State"]);
+            Assert.Equal(new[] { "2.1.0", "2.1.0" }, Controller.Server.Projects.Where(p => p.ProjectID == "WebApiMobile" && p.DirectoryPath.Contains("Mobile11")).Select(p => p.CurrentVersion));
+            stubs.Publish("WebApiMobile", "2.0.0", ("WebApiMobileVersion.txt", "2.0.0"), ("Web.config", WebConfig), ("bin/Api.dll", "v2"));
+        }
+
+        private void Edit(APIClientProject project)
+        {
+            var done = new TaskCompletionSource<bool>();
+            new ProjectHandlerFactory(Controller.Server, project).Edit((ok, message) => done.TrySetResult(ok));
+            Assert.True(done.Task.Result);
+        }
+
+        private APIClientProject Reloaded(APIClientProject project) => Controller.Server.Projects.OfType<APIClientProject>().Single(p => p.ClientProjectID == project.ClientProjectID);
+
+        [Fact]
+        public void J12_EditAppliesNamePortSubdomainAndDatabaseChanges()
+        {
+            var project = Installed("WebApiMobile", "Mobile12", 8030);
+
+            project.SetSiteName("Mobile12x").SetPort(8031);
+            Edit(project);
+            Assert.Null(Site("Mobile12"));
+            Assert.Equal(new[] { "http/*:8031:" }, Site("Mobile12x")["Bindings"].Values<string>());
+
+            project = Reloaded(project).SetUseSubdomain(true).SetSubdomainName("sub12").SetSubdomainPort(8431);
+            Edit(project);
+            Assert.Contains("https/*:8431:sub12.sites.example", Site("Mobile12x")["Bindings"].Values<string>());
+
+            project = Reloaded(project).SetSubdomainName("sub12b").SetSubdomainPort(8432);
+            Edit(project);
+            Assert.Contains("https/*:8432:sub12b.sites.example", Site("Mobile12x")["Bindings"].Values<string>());
+
+            project = Reloaded(project).SetUseSubdomain(false);
+            Edit(project);
+            Assert.Equal(new[] { "http/*:8031:" }, Site("Mobile12x")["Bindings"].Values<string>());
+
+            Controller.SaveServer(new DataBase("10.0.0.9", "outra12", "usr", "pwd", new[] { 12 }));
+            var other = Controller.Server.DataBases.Single(d => d.ToShow().Name == "outra12");
+            project = Reloaded(project);
+            project.SetDataBase(other.Id);
+            Edit(project);
+            Assert.Contains("key=\"database\" value=\"outra12\"", Read(project.DirectoryPath, "Web.config"));
+            Assert.Equal(other.Id, Reloaded(project).DataBase);
+            Controller.RemoveDatabase(other);
+        }
+
+        [Fact]
+        public void J13_UninstallRemovesSiteFilesAndRecordButKeepsChildIgnoredFiles()
+        {
+            var project = Installed("WebApiMobile", "Mobile13", 8040);
+            new ProjectHandlerFactory(Controller.Server, project).Uninstall();
+            Assert.Null(Site("Mobile13"));
+            Assert.DoesNotContain(stubs.Tools()["AppPools"], p => (string)p["Name"] == "Mobile13");
+            Assert.False(Directory.Exists(project.DirectoryPath));
+            Assert.DoesNotContain(Controller.Server.Projects, p => p.ClientProjectID == project.ClientProjectID);
+
+            var child = new IntegraChildProject("portalservice", Folder("portal13"));
+            child.SetDataBase(Database);
+            Install(child);
+            File.WriteAllText(child.DirectoryPath + "\\img\\custom.png", "client");
+            child = Controller.Server.Projects.OfType<IntegraChildProject>().Single(p => p.DirectoryPath == child.DirectoryPath);
+            new ProjectHandlerFactory(Controller.Server, child).Uninstall();
+            Assert.Equal("client", Read(child.DirectoryPath, "img\\custom.png"));
+            Assert.False(File.Exists(child.DirectoryPath + "\\index.html"));
+            Assert.DoesNotContain(Controller.Server.Projects, p => p.ClientProjectID == child.ClientProjectID);
+        }
+
+        [Fact]
+        public async Task J14_ReinstallReplacesFilesFromAFreshDownload()
+        {
+            var child = new IntegraChildProject("portalservice", Folder("portal14"));
+            child.SetDataBase(Database);
+            Install(child);
+            File.WriteAllText(child.DirectoryPath + "\\index.html", "broken");
+            child = Controller.Server.Projects.OfType<IntegraChildProject>().Single(p => p.DirectoryPath == child.DirectoryPath);
+            child.SetStatus(false);
+
+            await Controller.ReinstalarSelecionadosAsync(new[] { child });
+
+            Assert.Equal("new", Read(child.DirectoryPath, "index.html"));
+            var stored = Controller.Server.Projects.Single(p => p.ClientProjectID == child.ClientProjectID);
+            Assert.True(stored.Status);
+            Assert.Equal("4.0.0", stored.CurrentVersion);
+        }
+    }
+}
