@@ -288,7 +288,7 @@ namespace PelsaRel.Models
 
                 ProcessStartInfo processCommand = new ProcessStartInfo
                 {
-                    FileName = $"\"{FilesController.GetPath(PathTypes.DOWNLOAD, "CyviRelForm")}CyviRelSetup.exe\"",
+                    FileName = $"{FilesController.GetPath(PathTypes.DOWNLOAD, "CyviRelForm")}CyviRelSetup.exe",
                     Verb = "runas",
                     Arguments = "/silent"
                 };
