@@ -394,8 +394,9 @@ namespace PelsaRel.Controllers
 
         public static void DeleteProject(ClientProject project)
         {
-            if(Directory.Exists(project.DirectoryPath))
-                Directory.Delete(project.DirectoryPath, true);
+            var path = Path.GetFullPath(project.DirectoryPath);
+            if(Directory.Exists(path))
+                Directory.Delete(path, true);
         }
 
         public static void DeleteProject(ClientProject project, IEnumerable<string> ignoredFiles)
@@ -550,7 +551,7 @@ namespace PelsaRel.Controllers
 
             using (var archive = ZipFile.Open(destinationDirectory, ZipArchiveMode.Create))
             {
-                archive.CreateEntryFromFile(fileDirectory, fileDirectory.Split('\\').LastOrDefault(), CompressionLevel.Fastest);
+                archive.CreateEntryFromFile(fileDirectory, fileDirectory.Split('\\', '/').LastOrDefault(), CompressionLevel.Fastest);
             }
             File.Delete(fileDirectory);
         }

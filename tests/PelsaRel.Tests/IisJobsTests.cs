@@ -61,7 +61,7 @@ namespace PelsaRel.Tests
             Assert.Equal(100, progress.Last());
 
             var config = Read(mobile.DirectoryPath, "Web.config");
-            Assert.Contains("key=\"servidor\" value=\"127.0.0.1,1\"", config);
+            Assert.Contains("key=\"servidor\" value=\"" + stubs.SqlServer + "\"", config);
             Assert.Contains("key=\"database\" value=\"loja\"", config);
             Assert.Contains("key=\"usuarioBanco\" value=\"sa\"", config);
             Assert.DoesNotContain("P?", config);

@@ -21,7 +21,9 @@ namespace PelsaRel.Tests
         public static readonly string Root = FindRoot();
         public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "pelsarel-tests-" + Guid.NewGuid().ToString("N"));
         public string ApiUrl { get; }
+        public string SqlServer { get; }
         private readonly Process api;
+        private readonly Process sql;
 
         public Stubs()
         {
@@ -30,6 +32,12 @@ namespace PelsaRel.Tests
             ApiUrl = "http://127.0.0.1:" + port;
             api = Start(Path.Combine(Root, "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe"), port + " \"" + Path.Combine(DataFolder, "api") + "\"");
             WaitForPort(port);
+            var sqlPort = FreePort();
+            SqlServer = "127.0.0.1," + sqlPort;
+            sql = Start(Path.Combine(Root, "stubs", "SqlServer", "bin", "Debug", "net48", "SqlServer.exe"), sqlPort + " \"" + Path.Combine(DataFolder, "sql") + "\" Express");
+            WaitForPort(sqlPort);
+            Sql("master", "CREATE DATABASE loja");
+            Sql("loja", "CREATE TABLE Unidades (CodUnidade INT); INSERT INTO Unidades VALUES (2); INSERT INTO Unidades VALUES (1)");
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "WinTools", "bin", "tools") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("WINTOOLS_STATE", Path.Combine(DataFolder, "wintools.json"));
             File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Application.config"),
@@ -37,7 +45,14 @@ namespace PelsaRel.Tests
             Publish("CertificadoSSL", "A1B2C3D4E5F60718293A4B5C6D7E8F9012345678", ("sollanix.net.pfx", "pfx"));
             foreach (var runtime in new Runtime[] { new RuntimeNet8(), new HostingBundle5(), new HostingBundle6(), new HostingBundle7() })
                 Microsoft.Win32.Registry.LocalMachine.CreateSubKey(runtime.RegistryPath).SetValue("Version", "8.0.10");
-            ApplicationController.Instancia.SaveServer(new DataBase("127.0.0.1,1", "loja", "sa", "senha", new[] { 1, 2 }));
+            ApplicationController.Instancia.SaveServer(new DataBase(SqlServer, "loja", "sa", "senha", new[] { 1, 2 }));
+        }
+
+        public object Sql(string database, string text)
+        {
+            using var connection = new System.Data.SqlClient.SqlConnection($"Data Source={SqlServer};Initial Catalog={database};User ID=sa;Password=senha");
+            connection.Open();
+            return new System.Data.SqlClient.SqlCommand(text, connection).ExecuteScalar();
         }
 
         public JObject State() => JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "api", "state.json")));
@@ -104,7 +119,7 @@ namespace PelsaRel.Tests
 
         public void Dispose()
         {
-            try { api.Kill(); } catch (Exception) { }
+            try { api.Kill(); sql.Kill(); } catch (Exception) { }
         }
     }
 

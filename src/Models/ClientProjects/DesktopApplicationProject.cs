@@ -13,7 +13,7 @@ namespace PelsaRel.Models.ClientProjects
             SetProjectID(projectID);
             // The "%TEMP%" text is combined as a literal folder name and is not expanded to the
             // temp path, so the directory is created relative to the current working directory.
-            SetDirectoryPath(Path.Combine("%TEMP%", projectID));
+            SetDirectoryPath("%TEMP%\\" + projectID);
 
             if (!Directory.Exists(DirectoryPath))
             {
