@@ -326,7 +326,7 @@ namespace PelsaRel
 
         public string CompressFile(string Directory)
         {
-            var compressedFile = Directory.Split('.').FirstOrDefault() + ".zip";
+            var compressedFile = Path.ChangeExtension(Directory, ".zip");
             FilesController.CompressFile(Directory, compressedFile);
             return compressedFile;
         }

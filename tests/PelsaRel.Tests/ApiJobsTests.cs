@@ -89,10 +89,10 @@ namespace PelsaRel.Tests
         [Fact]
         public void J4_DatabasesAreAddedValidatedUpdatedAndRemoved()
         {
-            var second = new DataBase("127.0.0.1,1", "filial", "sa", "senha", new[] { 7 });
+            var second = new DataBase(stubs.SqlServer, "filial", "sa", "senha", new[] { 7 });
             Assert.True(Controller.IsValidToSave(second));
             Controller.SaveServer(second);
-            Assert.False(Controller.IsValidToSave(new DataBase("127.0.0.1,1", "FILIAL", "sa", "senha", null)));
+            Assert.False(Controller.IsValidToSave(new DataBase(stubs.SqlServer, "FILIAL", "sa", "senha", null)));
 
             var stored = Controller.Server.DataBases.Single(d => d.ToShow().Name == "filial");
             stored.Unidades.Add(8);

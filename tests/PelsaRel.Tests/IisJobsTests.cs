@@ -142,7 +142,7 @@ namespace PelsaRel.Tests
             Edit(project);
             Assert.Equal(new[] { "http/*:8031:" }, Site("Mobile12x")["Bindings"].Values<string>());
 
-            Controller.SaveServer(new DataBase("10.0.0.9", "outra12", "usr", "pwd", new[] { 12 }));
+            Controller.SaveServer(new DataBase(stubs.SqlServer, "outra12", "usr", "pwd", new[] { 12 }));
             var other = Controller.Server.DataBases.Single(d => d.ToShow().Name == "outra12");
             project = Reloaded(project);
             project.SetDataBase(other.Id);

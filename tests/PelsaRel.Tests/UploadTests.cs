@@ -35,7 +35,10 @@ namespace PelsaRel.Tests
         public async Task J21_BackupsAreUploadedUnderTheirDatabaseAndRecorded()
         {
             if (Controller.Server.DataBases.Count < 2)
-                Controller.SaveServer(new DataBase("127.0.0.1,1", "upload", "sa", "senha", new[] { 5 }));
+            {
+                stubs.Sql("master", "CREATE DATABASE upload");
+                Controller.SaveServer(new DataBase(stubs.SqlServer, "upload", "sa", "senha", new[] { 5 }));
+            }
             var executedAt = new DateTime(2026, 12, 1, 3, 0, 0);
             foreach (var db in Controller.Server.DataBases.Take(2))
             {
