@@ -72,7 +72,6 @@ namespace PelsaRel.Tests
             Assert.Equal(new[] { "http/*:8010:", "https/*:8410:loja10.sites.example" }, site["Bindings"].Values<string>());
             Assert.Equal("Mobile10", (string)site["AppPool"]);
             var tools = stubs.Tools();
-            Assert.True((bool)tools["AppPools"].Single(p => (string)p["Name"] == "Mobile10")["Enable32Bit"]);
             Assert.Contains(8010, tools["FirewallPorts"].Values<int>());
             Assert.Equal("A1B2C3D4E5F60718293A4B5C6D7E8F9012345678", (string)tools["SslCerts"]["0.0.0.0:8410"]);
             Assert.Equal("2.0.0", Controller.Server.Projects.Single(p => p.DirectoryPath == mobile.DirectoryPath).CurrentVersion);
@@ -85,6 +84,7 @@ namespace PelsaRel.Tests
             Assert.Equal(new[] { "https/*:8412:onprem10.sites.example" }, Site("OnPrem10")["Bindings"].Values<string>());
             Assert.Contains("connectionString", Read(onPremises.DirectoryPath, "appsettings.Production.json"));
             Assert.Contains(stubs.Tools()["Services"], s => (string)s["Name"] == "OnPremisesInsideWorkerService_OnPrem10");
+            Assert.True((bool)stubs.Tools()["AppPools"].Single(p => (string)p["Name"] == "Mobile10")["Enable32Bit"]);
         }
 
         [Fact]
