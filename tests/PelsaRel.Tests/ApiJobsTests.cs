@@ -80,9 +80,11 @@ namespace PelsaRel.Tests
         public void J3_ServerIdIsFoundByUnitsOrUserAndEmptyWhenUnknown()
         {
             var id = Controller.Server.Id;
-            Assert.Equal(id, Controller.ServerController.GetServerIdFromUnidades(new[] { 2 }));
-            Assert.Equal("", Controller.ServerController.GetServerIdFromUnidades(new[] { 999 }));
-            Assert.Equal("", Controller.ServerController.GetServerFromIdUserDomain("ninguem"));
+            var form = new ApplicationController();
+            Assert.Equal(id, form.GetServerIdFromUnidades(new[] { 2 }));
+            Assert.Equal(id, form.Server.Id);
+            Assert.Equal("", form.GetServerIdFromUnidades(new[] { 999 }));
+            Assert.Equal("", form.GetServerFromIdUserDomain("ninguem"));
             Assert.Null(Controller.GetServer("ffffffffffffffffffffffff"));
         }
 

@@ -194,6 +194,24 @@ namespace PelsaRel.Tests
         }
 
         [Fact]
+        public void J25_RuntimeIsInstalledOnlyWithVersionEight()
+        {
+            var net8 = new RuntimeNet8();
+            var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(net8.RegistryPath);
+            try
+            {
+                key.SetValue("Version", "7.0.20");
+                Assert.False(net8.IsInstalled);
+            }
+            finally
+            {
+                key.SetValue("Version", "8.0.10");
+            }
+            Assert.True(net8.IsInstalled);
+            Assert.True(new HostingBundle6().IsInstalled);
+        }
+
+        [Fact]
         public void J26_FormSetupIsDownloadedAndStarted()
         {
             var marker = Path.Combine(stubs.DataFolder, "setup-started");
