@@ -117,8 +117,6 @@ namespace PelsaRel.ApiClient
             // this path to files that fit in memory.
             var uploadUrl = await GetUploadUrl();
 
-            var fileInfo = new FileInfo(input.FileDirectory);
-
             var fileBytes = File.ReadAllBytes(input.FileDirectory);
 
             var fileSha1 = ComputeHash.GetSHA1Hash(fileBytes);

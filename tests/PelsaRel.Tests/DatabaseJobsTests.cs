@@ -27,13 +27,6 @@ namespace PelsaRel.Tests
 
         private long Rows(string database, string sql) => Convert.ToInt64(stubs.Sql(database, sql));
 
-        private bool Run(Action<Action<bool, string>> job)
-        {
-            var done = new TaskCompletionSource<bool>();
-            job((ok, message) => done.TrySetResult(ok));
-            return done.Task.Wait(30000) && done.Task.Result;
-        }
-
         private DataBase Registered(string name)
         {
             if (!DataBaseController.ValidaExistenciaDatabase(stubs.SqlServer, name, "sa", "senha"))
@@ -50,7 +43,7 @@ namespace PelsaRel.Tests
             var desktop = new DesktopApplicationProject("GRDesktop");
             desktop.SetDataBase(Loja.Id);
 
-            Assert.True(Run(finish => new ProjectHandlerFactory(Controller.Server, desktop).Install(finish)));
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, desktop).Install(finish)));
             Assert.Equal("6.0.0", (string)stubs.Sql("loja_atualizador", "SELECT Versao FROM Programas WHERE Nome = 'GRDesktop'"));
             Assert.Equal(3, Rows("loja_atualizador", "SELECT COUNT(1) FROM Arquivos"));
             Assert.Equal(3, Rows("loja_atualizador", "SELECT COUNT(1) FROM ArquivosBinarios"));
@@ -63,7 +56,7 @@ namespace PelsaRel.Tests
             stubs.Publish("GRDesktop", "6.1.0", ("GRDesktopVersion.txt", "6.1.0"), ("GRDesktop.exe", "exe 6.1"), ("lib/Report.dll", "dll"));
             var handler = new ProjectHandlerFactory(Controller.Server, stored);
             Assert.False(handler.IsUpdated());
-            Assert.True(Run(finish => handler.Update(finish)));
+            Assert.True(Stubs.Run(finish => handler.Update(finish)));
             Assert.True(handler.IsUpdated());
             Assert.Equal(3, Rows("loja_atualizador", "SELECT COUNT(1) FROM Arquivos"));
             Assert.Equal("6.1.0", Controller.Server.Projects.Single(p => p.ClientProjectID == stored.ClientProjectID).CurrentVersion);
@@ -71,7 +64,7 @@ namespace PelsaRel.Tests
             var filial = Registered("filial15");
             stored = (DesktopApplicationProject)Controller.Server.Projects.Single(p => p.ClientProjectID == stored.ClientProjectID);
             stored.SetDataBase(filial.Id);
-            Assert.True(Run(finish => new ProjectHandlerFactory(Controller.Server, stored).Edit(finish)));
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, stored).Edit(finish)));
             Assert.False(DataBaseController.ValidaExistenciaDatabase(stubs.SqlServer, "loja_atualizador", "sa", "senha"));
             Assert.Equal(3, Rows("filial15_atualizador", "SELECT COUNT(1) FROM Arquivos"));
 

@@ -28,13 +28,11 @@ namespace PelsaRel.Tests
             this.stubs = stubs;
         }
 
-        private string Folder(string name) => stubs.DataFolder + "\\hosts\\" + name + Guid.NewGuid().ToString("N").Substring(0, 6);
+        private string Folder(string name) => stubs.Folder("hosts", name);
 
         private void Install(ClientProject project)
         {
-            var done = new TaskCompletionSource<bool>();
-            new ProjectHandlerFactory(Controller.Server, project).Install((ok, message) => done.TrySetResult(ok));
-            Assert.True(done.Task.Wait(30000) && done.Task.Result);
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, project).Install(finish)));
         }
 
         private APIClientProject InstalledApi(string projectId, string site, int port, string subdomain, int subdomainPort)

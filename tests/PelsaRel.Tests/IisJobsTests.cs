@@ -28,7 +28,7 @@ namespace PelsaRel.Tests
             stubs.Publish("portalservice", "4.0.0", ("PortalVersion.txt", "4.0.0"), ("index.html", "new"), ("img/logo.png", "new logo"));
         }
 
-        private string Folder(string name) => stubs.DataFolder + "\\sites\\" + name + Guid.NewGuid().ToString("N").Substring(0, 6);
+        private string Folder(string name) => stubs.Folder("sites", name);
 
         private static string Read(string folder, string file) => File.ReadAllText(folder + "\\" + file);
 
@@ -36,10 +36,8 @@ namespace PelsaRel.Tests
 
         private List<int> Install(ClientProject project)
         {
-            var done = new TaskCompletionSource<bool>();
             var progress = new List<int>();
-            new ProjectHandlerFactory(Controller.Server, project).Install((ok, message) => done.TrySetResult(ok), (text, value) => progress.Add(value));
-            Assert.True(done.Task.Wait(30000) && done.Task.Result);
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, project).Install(finish, (text, value) => progress.Add(value))));
             return progress;
         }
 
@@ -95,9 +93,7 @@ namespace PelsaRel.Tests
             var config = Read(first.DirectoryPath, "Web.config");
             stubs.Publish("WebApiMobile", "2.1.0", ("WebApiMobileVersion.txt", "2.1.0"), ("Web.config", "<configuration />"), ("bin/Api.dll", "v21"));
 
-            var done = new TaskCompletionSource<bool>();
-            new ProjectHandlerFactory(Controller.Server, first).Update((ok, message) => done.TrySetResult(ok));
-            Assert.True(await done.Task);
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, first).Update(finish)));
             Assert.Equal("v21", Read(first.DirectoryPath, "bin\\Api.dll"));
             Assert.Equal(config, Read(first.DirectoryPath, "Web.config"));
 
@@ -113,9 +109,7 @@ namespace PelsaRel.Tests
 
         private void Edit(APIClientProject project)
         {
-            var done = new TaskCompletionSource<bool>();
-            new ProjectHandlerFactory(Controller.Server, project).Edit((ok, message) => done.TrySetResult(ok));
-            Assert.True(done.Task.Result);
+            Assert.True(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, project).Edit(finish)));
         }
 
         private APIClientProject Reloaded(APIClientProject project) => Controller.Server.Projects.OfType<APIClientProject>().Single(p => p.ClientProjectID == project.ClientProjectID);

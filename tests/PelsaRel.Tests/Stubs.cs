@@ -55,6 +55,17 @@ namespace PelsaRel.Tests
             return new System.Data.SqlClient.SqlCommand(text, connection).ExecuteScalar();
         }
 
+        /// <summary>Runs a job that reports through a finish callback and waits for its result.</summary>
+        public static bool Run(Action<Action<bool, string>> job)
+        {
+            var done = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            job((ok, message) => done.TrySetResult(ok));
+            return done.Task.Wait(30000) && done.Task.Result;
+        }
+
+        /// <summary>A new Windows-style folder path under the data folder, e.g. "...\sites\Mobile10ab12cd".</summary>
+        public string Folder(string area, string name) => DataFolder + "\\" + area + "\\" + name + Guid.NewGuid().ToString("N").Substring(0, 6);
+
         public JObject State() => JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "api", "state.json")));
 
         public JObject ServerState() => (JObject)State()["servers"][0];
