@@ -154,7 +154,7 @@ namespace PelsaRel
         public void RefreshServer(string id)
         {
             var server = ServerController.GetServer(id);
-            SetServer(server);
+            SetServer(server ?? new Server());
         }
 
         public bool IsValidToSave(DataBase dataBase)
@@ -302,8 +302,7 @@ namespace PelsaRel
 
         public bool TestarConexaoApi()
         {
-            ServerController.GetServer(string.Empty);
-            return true;
+            return ApiController.Instance.ApiClient.ApiEstaOnline();
         }
 
         public bool SaveRotinaBackup(BackupSettings backup, string dataBaseId)

@@ -122,7 +122,7 @@ namespace PelsaRel.Constantes
                     {
                         "\\Data",
                         "\\Log",
-                        "\\appsettings.json"
+                        "appsettings.json"
                     };
                     break;
                 case "GRDesktop":

@@ -119,6 +119,8 @@ namespace PelsaRel.Handlers
                 return;
             }
 
+            AfterEdit(project, false);
+
             project.Status = ProjectController.TestarConfiguracaoProjeto(project, controller.Server);
 
             progress?.Invoke($"Salvando Informações na Nuvem", 90);
@@ -127,8 +129,6 @@ namespace PelsaRel.Handlers
                 finishEvent.Invoke(false, "Erro ao salvar dados na nuvem");
                 return;
             }
-
-            AfterEdit(project, false);
 
             progress?.Invoke("Edição de projeto concluída", 100);
             finishEvent.Invoke(true, "Sucesso");
@@ -363,9 +363,7 @@ namespace PelsaRel.Handlers
             {
                 DataBase dataBase = server.DataBases.Find(db => db.Id == project.DataBase);
 
-                // Reading stops at the first empty line, so keys placed after a blank line in the
-                // file are never updated.
-                while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                while ((line = sr.ReadLine()) != null)
                 {
                     fileConfig = SubstringDataBaseString(project.ProjectID, line, dataBase, fileConfig, ((APIClientProject)project).MoniAddress);
                 }
@@ -399,7 +397,7 @@ namespace PelsaRel.Handlers
             {
                 DataBase dataBase = server.DataBases.Find(db => db.Id == project.DataBase);
 
-                while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                while ((line = sr.ReadLine()) != null)
                 {
                     fileConfig = SubstringDataBaseString(project.ProjectID, line, dataBase, fileConfig, string.Empty);
                 }
@@ -426,7 +424,7 @@ namespace PelsaRel.Handlers
             {
                 DataBase dataBase = server.DataBases.Find(db => db.Id == project.DataBase);
 
-                while (!string.IsNullOrEmpty(line = sr.ReadLine()))
+                while ((line = sr.ReadLine()) != null)
                 {
                     fileConfig = SubstringDataBaseString(project.ProjectID, line, dataBase, fileConfig, string.Empty);
                 }

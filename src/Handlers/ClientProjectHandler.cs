@@ -360,18 +360,21 @@ namespace PelsaRel.Handlers
                         if (!FilesController.ClearOldDownloadFiles(project.ProjectID))
                         {
                             finishEvent(false, "Erro ao excluir downloads antigos");
+                            return;
                         }
 
                         progress.Invoke("Descompactando Arquivos", 70);
                         if (!FilesController.Unzip(project.ProjectID))
                         {
                             finishEvent(false, "Erro ao extrair arquivos");
+                            return;
                         }
 
                         progress.Invoke("Substituindo Arquivos", 75);
                         if (!FilesController.CleanDirIntegraService(project.ProjectID, project.DirectoryPath))
                         {
                             finishEvent(false, "Erro ao criar os diretórios temporários");
+                            return;
                         }
 
                         if (project.ProjectID.Equals(ClientProjectsTypes.GRDESKTOP.Id))
@@ -381,6 +384,7 @@ namespace PelsaRel.Handlers
                                     , ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
                             {
                                 finishEvent(false, "Erro ao substituir arquivos");
+                                return;
                             }
                         }
                         else if (!FilesController.ReplaceFiles(project.ProjectID
@@ -388,12 +392,14 @@ namespace PelsaRel.Handlers
                                 , ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
                             {
                                 finishEvent(false, "Erro ao substituir arquivos");
+                                return;
                             }
 
                         progress.Invoke("Finalizando Instalação", 80);
                         if (!AfterUpdate(project))
                         {
                             finishEvent(false, "Erro ao finalizar instalação arquivos");
+                            return;
                         }
 
                         progress.Invoke("Salvando Informações na Nuvem", 90);
@@ -401,6 +407,7 @@ namespace PelsaRel.Handlers
                         if (!UpdateVersion(project))
                         {
                             finishEvent(false, "Erro ao salvar dados na nuvem");
+                            return;
                         }
 
                         progress.Invoke("Atualização Concluida", 100);
@@ -428,6 +435,7 @@ namespace PelsaRel.Handlers
                     if (!FilesController.Unzip(project.ProjectID))
                     {
                         finishEvent(false, "Erro ao extrair arquivos");
+                        return;
                     }
                 }
 
@@ -435,17 +443,20 @@ namespace PelsaRel.Handlers
                 if (!FilesController.CleanDirIntegraService(project.ProjectID, project.DirectoryPath))
                 {
                     finishEvent(false, "Erro ao criar os diretórios temporários");
+                    return;
                 }
 
                 if (!FilesController.ReplaceFiles(project.ProjectID, project.DirectoryPath, ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
                 {
                     finishEvent(false, "Erro ao substituir arquivos");
+                    return;
                 }
 
                 progress.Invoke("Finalizando Instalação", 80);
                 if (!AfterUpdate(project))
                 {
                     finishEvent(false, "Erro ao finalizar instalação arquivos");
+                    return;
                 }
 
                 progress.Invoke("Salvando Informações na Nuvem", 90);
@@ -453,6 +464,7 @@ namespace PelsaRel.Handlers
                 if (!UpdateVersion(project))
                 {
                     finishEvent(false, "Erro ao salvar dados na nuvem");
+                    return;
                 }
 
                 progress.Invoke("Atualização Concluida", 100);

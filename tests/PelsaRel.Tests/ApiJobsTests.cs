@@ -85,6 +85,10 @@ namespace PelsaRel.Tests
             Assert.Equal(id, form.Server.Id);
             Assert.Equal("", form.GetServerIdFromUnidades(new[] { 999 }));
             Assert.Equal("", form.GetServerFromIdUserDomain("ninguem"));
+            form.SaveServer(new DataBase(stubs.SqlServer, "loja", "sa", "senha", new[] { 99 }));
+            Controller.SetServerId(id);
+            Assert.NotEqual(id, form.Server.Id);
+            Assert.Contains(stubs.State()["servers"], s => (string)s["serverId"] == form.Server.Id && s["dataBases"].Any(d => (string)d["databaseId"] == form.Server.DataBases.Single().Id));
             Assert.Null(Controller.GetServer("ffffffffffffffffffffffff"));
         }
 
@@ -137,7 +141,7 @@ namespace PelsaRel.Tests
         {
             Assert.Equal("Online", ApiController.Instance.GetStatus());
             Assert.True(Controller.TestarConexaoApi());
-            Assert.False(new ApiClientHandler("http://127.0.0.1:" + Stubs.FreePort()).ApiEstaOnline());
+            Assert.Equal(("Offline", false), stubs.WithApiStopped(() => (ApiController.Instance.GetStatus(), Controller.TestarConexaoApi())));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace PelsaRel.Tests
         [Fact]
         public async Task J16_MessageHubShortcutAndRefusalWhileManagerRuns()
         {
-            stubs.Publish("MessageHub", "5.0.0", ("MessageHubVersion.txt", "5.0.0"), ("MessageHubManager.exe", "exe"));
+            stubs.Publish("MessageHub", "5.0.0", ("MessageHubVersion.txt", "5.0.0"), ("MessageHubManager.exe", "exe"), ("appsettings.json", "{}"));
             var hub = new SetupExeProject("MessageHub", Folder("hub")).SetInstanceName("Lója16");
             hub.SetDataBase(Database);
             Install(hub);
@@ -65,8 +65,10 @@ namespace PelsaRel.Tests
                 running.Kill();
                 running.WaitForExit();
             }
-            stubs.Publish("MessageHub", "5.1.0", ("MessageHubVersion.txt", "5.1.0"), ("MessageHubManager.exe", "exe"));
+            stubs.Publish("MessageHub", "5.1.0", ("MessageHubVersion.txt", "5.1.0"), ("MessageHubManager.exe", "exe51"), ("appsettings.json", "{}"));
+            File.WriteAllText(hub.DirectoryPath + "\\appsettings.json", "{\"cliente\": 1}");
             await Controller.AtualizarSelecionadosAsync(new[] { hub });
+            Assert.Equal(("exe51", "{\"cliente\": 1}"), (File.ReadAllText(hub.DirectoryPath + "\\MessageHubManager.exe"), File.ReadAllText(hub.DirectoryPath + "\\appsettings.json")));
             Assert.Equal("5.1.0", Controller.Server.Projects.Single(p => p.ClientProjectID == hub.ClientProjectID).CurrentVersion);
 
             new ProjectHandlerFactory(Controller.Server, hub).Uninstall();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PelsaRel.Handlers;
@@ -23,7 +24,7 @@ namespace PelsaRel.Tests
         {
             this.stubs = stubs;
             stubs.Publish("WebApiMobile", "2.0.0", ("WebApiMobileVersion.txt", "2.0.0"), ("Web.config", WebConfig), ("bin/Api.dll", "v2"));
-            stubs.Publish("IntegraServiceWebApi", "3.0.0", ("IntegraServiceWebApiVersion.txt", "3.0.0"), ("AppSettings.config.example", WebConfig.Replace("conexaoMoni", "conexaoBanco")), ("DllFuncoes/DLLFuncoesService.dll", "dll"));
+            stubs.Publish("IntegraServiceWebApi", "3.0.0", ("IntegraServiceWebApiVersion.txt", "3.0.0"), ("AppSettings.config.example", WebConfig.Replace("    <add key=\"conexaoMoni\"", "\n    <add key=\"conexaoBanco\"")), ("DllFuncoes/DLLFuncoesService.dll", "dll"));
             stubs.Publish("OnPremises", "1.0.0", ("OnPremisesVersion.txt", "1.0.0"), ("OnPremisesInsideWorkerService.exe", "exe"));
             stubs.Publish("portalservice", "4.0.0", ("PortalVersion.txt", "4.0.0"), ("index.html", "new"), ("img/logo.png", "new logo"));
         }
@@ -76,6 +77,7 @@ namespace PelsaRel.Tests
 
             var integra = Installed("IntegraServiceWebApi", "Integra10", 8011);
             Assert.Contains("key=\"usuarioBanco\" value=\"" + PelsaRel.Functions.Encryption.AppSettingsCrypt("sa") + "\"", Read(integra.DirectoryPath, "AppSettings.config"));
+            Assert.DoesNotContain("M?", Read(integra.DirectoryPath, "AppSettings.config"));
             Assert.Contains(stubs.Tools()["RegisteredDlls"].Values<string>(), d => d.EndsWith("DllFuncoes/DLLFuncoesService.dll"));
 
             var onPremises = Installed("OnPremises", "OnPrem10", 0, "onprem10", 8412);
@@ -90,6 +92,7 @@ namespace PelsaRel.Tests
         {
             var first = Installed("WebApiMobile", "Mobile11", 8020);
             var second = Installed("WebApiMobile", "Mobile11b", 8021);
+            var siteGone = Installed("WebApiMobile", "Gone11", 8022);
             var config = Read(first.DirectoryPath, "Web.config");
             stubs.Publish("WebApiMobile", "2.1.0", ("WebApiMobileVersion.txt", "2.1.0"), ("Web.config", "<configuration />"), ("bin/Api.dll", "v21"));
 
@@ -99,6 +102,14 @@ namespace PelsaRel.Tests
 
             Assert.True(await new ProjectHandlerFactory(Controller.Server, second).UpdateAsync(default));
             Assert.Equal("v21", Read(second.DirectoryPath, "bin\\Api.dll"));
+
+            AppCmd.RemoveSite("Gone11");
+            var finished = new List<bool>();
+            new ProjectHandlerFactory(Controller.Server, siteGone).Update((ok, message) => finished.Add(ok));
+            for (var i = 0; i < 300 && finished.Count == 0; i++) Thread.Sleep(100);
+            Thread.Sleep(1000);
+            Assert.Equal(new[] { false }, finished);
+            Assert.Equal("2.0.0", Reloaded(siteGone).CurrentVersion);
 
             var history = stubs.Tools()["History"].Values<string>().ToList();
             Assert.True(history.FindLastIndex(h => h.EndsWith("STOP SITE Mobile11b")) < history.FindLastIndex(h => h.EndsWith("START SITE Mobile11b")));
@@ -121,6 +132,7 @@ namespace PelsaRel.Tests
 
             project.SetSiteName("Mobile12x").SetPort(8031);
             Edit(project);
+            Assert.True(Reloaded(project).Status);
             Assert.Null(Site("Mobile12"));
             Assert.Equal(new[] { "http/*:8031:" }, Site("Mobile12x")["Bindings"].Values<string>());
 

@@ -22,16 +22,16 @@ namespace PelsaRel.Tests
         public string DataFolder { get; } = Path.Combine(Path.GetTempPath(), "pelsarel-tests-" + Guid.NewGuid().ToString("N"));
         public string ApiUrl { get; }
         public string SqlServer { get; }
-        private readonly Process api;
+        private readonly int apiPort;
+        private Process api;
         private readonly Process sql;
 
         public Stubs()
         {
             Directory.CreateDirectory(Path.Combine(DataFolder, "api"));
-            var port = FreePort();
-            ApiUrl = "http://127.0.0.1:" + port;
-            api = Start(Path.Combine(Root, "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe"), port + " \"" + Path.Combine(DataFolder, "api") + "\"");
-            WaitForPort(port);
+            apiPort = FreePort();
+            ApiUrl = "http://127.0.0.1:" + apiPort;
+            StartApi();
             var sqlPort = FreePort();
             SqlServer = "127.0.0.1," + sqlPort;
             sql = Start(Path.Combine(Root, "stubs", "SqlServer", "bin", "Debug", "net48", "SqlServer.exe"), sqlPort + " \"" + Path.Combine(DataFolder, "sql") + "\" Express");
@@ -46,6 +46,21 @@ namespace PelsaRel.Tests
             foreach (var runtime in new Runtime[] { new RuntimeNet8(), new HostingBundle5(), new HostingBundle6(), new HostingBundle7() })
                 Microsoft.Win32.Registry.LocalMachine.CreateSubKey(runtime.RegistryPath).SetValue("Version", "8.0.10");
             ApplicationController.Instancia.SaveServer(new DataBase(SqlServer, "loja", "sa", "senha", new[] { 1, 2 }));
+        }
+
+        private void StartApi()
+        {
+            api = Start(Path.Combine(Root, "stubs", "ApiServer", "bin", "Debug", "net48", "ApiServer.exe"), apiPort + " \"" + Path.Combine(DataFolder, "api") + "\"");
+            WaitForPort(apiPort);
+        }
+
+        /// <summary>Runs a check with the API stand-in stopped, then starts it again from its saved state.</summary>
+        public T WithApiStopped<T>(Func<T> check)
+        {
+            api.Kill();
+            api.WaitForExit();
+            try { return check(); }
+            finally { StartApi(); }
         }
 
         public object Sql(string database, string text)
