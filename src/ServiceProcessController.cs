@@ -170,6 +170,7 @@ namespace PelsaRel
                 }
                 if (IsHourToUpdate())
                 {
+                    controller.RefreshServer(controller.GetApplicationID());
                     // Blocks this timer thread until every update finishes.
                     controller.AtualizarTodosAsync().Wait();
                 }
@@ -353,7 +354,7 @@ namespace PelsaRel
                 if (!updater) return;
                 // ForEach does not await the async lambda, so the finally block turns the timer
                 // back on before the uploads finish.
-                controller.Server.DataBases.ForEach(async db =>
+                controller.GetServer(controller.GetApplicationID()).DataBases.ForEach(async db =>
                 {
                     if (!string.IsNullOrEmpty(db.BackupSettings.TempDirectory))
                     {
@@ -386,8 +387,9 @@ namespace PelsaRel
                 if ((DateTime.Now - lastProjDBValidation).TotalMinutes > 60)
                 {
                     var client = ApiController.Instance.ApiClient;
+                    var server = controller.GetServer(controller.GetApplicationID());
 
-                    controller.Server.DataBases.ForEach(db =>
+                    server.DataBases.ForEach(db =>
                     {
                         db.Status = DataBaseController.TestaConnection(db.ToShow().Server, db.ToShow().Name, db.ToShow().User, db.ToShow().Password);
                         client.UpdateDatabase(new UpdateDatabaseInput()
@@ -397,23 +399,23 @@ namespace PelsaRel
                             Name = db.Name,
                             User = db.User,
                             Password = db.Password,
-                            ServerId = controller.Server.Id,
+                            ServerId = server.Id,
                             Status = db.Status,
                             Units = db.Unidades
                         });
                     });
 
-                    foreach (ClientProject proj in controller.Server.Projects)
+                    foreach (ClientProject proj in server.Projects)
                     {
                         try
                         {
                             // A project is healthy only if its configuration test passes and its
                             // database was marked reachable above. A database that is not found
                             // counts as false.
-                            proj.Status = ProjectController.TestarConfiguracaoProjeto(proj, controller.Server) && (controller.Server.DataBases.Find(x => x.Id == proj.DataBase)?.Status ?? false);
+                            proj.Status = ProjectController.TestarConfiguracaoProjeto(proj, server) && (server.DataBases.Find(x => x.Id == proj.DataBase)?.Status ?? false);
 
                             var newPrj = new UpdateProjectInput()
-                                .SetServerId(controller.Server.Id)
+                                .SetServerId(server.Id)
                                 .SetDatabase(proj.DataBase)
                                 .SetTipo(proj.GetType().Name)
                                 .SetClientProjectId(proj.ClientProjectID)

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using PelsaRel.ApiClient;
 using PelsaRel.Enums;
 using PelsaRel.Handlers;
 using PelsaRel.Models;

@@ -60,12 +60,19 @@ namespace PelsaRel.Tests
             var today = (int)DateTime.Today.DayOfWeek;
             var loja = Controller.Server.DataBases.First(d => d.ToShow().Name == "loja");
             var settings = new BackupSettings().SetValues(backups, temp, today + "," + (today + 3) % 7, DateTime.Now.Hour.ToString());
-            Assert.True(Controller.SaveRotinaBackup(settings, loja.Id));
+            // Saved as the management form does, from another controller: the service must see it.
+            Assert.True(new ApplicationController().SaveRotinaBackup(settings, loja.Id));
 
             service.ObserverBackupTimerEvent(null, null);
             var made = WaitForBackups(temp);
             Assert.Single(made);
             Assert.StartsWith(loja.Id + "_", Path.GetFileName(made[0]));
+
+            service.ObserverUploadTimerEvent(null, null);
+            var stored = Path.Combine(stubs.DataFolder, "api", "b2", "backup", loja.Id, Path.GetFileNameWithoutExtension(made[0]) + ".zip");
+            Func<bool> recorded = () => stubs.State()["backups"]?.Any(b => (string)b["databaseId"] == loja.Id && (string)b["executedBy"] == "Agendamento") ?? false;
+            for (var i = 0; i < 100 && !recorded(); i++) Thread.Sleep(100);
+            Assert.True(recorded() && File.Exists(stored));
             File.Delete(made[0]);
 
             service.ObserverBackupTimerEvent(null, null);
