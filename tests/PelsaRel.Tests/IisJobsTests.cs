@@ -105,8 +105,7 @@ namespace PelsaRel.Tests
 
             AppCmd.RemoveSite("Gone11");
             var finished = new List<bool>();
-            new ProjectHandlerFactory(Controller.Server, siteGone).Update((ok, message) => finished.Add(ok));
-            for (var i = 0; i < 300 && finished.Count == 0; i++) Thread.Sleep(100);
+            Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, siteGone).Update((ok, message) => { finished.Add(ok); finish(ok, message); }));
             Thread.Sleep(1000);
             Assert.Equal(new[] { false }, finished);
             Assert.Equal("2.0.0", Reloaded(siteGone).CurrentVersion);
