@@ -162,7 +162,7 @@ namespace PelsaRel
             return Server.DataBases == null || Server.DataBases.Count == 0 || !Server.DataBases.Any(x => x.ToShow().Server.ToLower().Equals(dataBase.ToShow().Server.ToLower())
                                                                                                          && x.ToShow().Name.ToLower().Equals(dataBase.ToShow().Name.ToLower())
                                                                                                          && x.ToShow().User.ToLower().Equals(dataBase.ToShow().User.ToLower())
-                                                                                                         && x.ToShow().Password.ToLower().Equals(dataBase.ToShow().Password.ToLower()));
+                                                                                                         && x.ToShow().Password.Equals(dataBase.ToShow().Password));
         }
 
         public void SaveServer(DataBase dataBase)

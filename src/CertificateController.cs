@@ -27,6 +27,8 @@ namespace PelsaRel
             FilesController.DownloadCertificate(NOME_PROJETO, NOME_CERTIFICADO_SSL);
             if (!AppCmd.InstallCert(NOME_CERTIFICADO_SSL))
                 completeEvent(false);
+            else
+                completeEvent(true);
         }
 
         public static void UpdateCertificate(APIClientProject api, Action<bool> completeEvent)
@@ -40,14 +42,21 @@ namespace PelsaRel
                 // The steps run in this order: install the downloaded certificate, remove the one
                 // on SubdomainPort, then add the new one on that port.
                 if (!AppCmd.InstallCert(NOME_CERTIFICADO_SSL))
+                {
                     completeEvent(false);
+                    return;
+                }
                 if (!AppCmd.RemoveCert(api.SubdomainPort))
+                {
                     completeEvent(false);
+                    return;
+                }
                 if (!AppCmd.AddNewCert(api.SubdomainPort))
                 {
                     completeEvent(false);
                     return;
                 }
+                completeEvent(true);
             }
             else
                 completeEvent(true);

@@ -68,7 +68,7 @@ namespace PelsaRel
 
             // The first check of the guarded service runs 10 seconds after startup. Later checks
             // run every 150 seconds.
-            Task.Delay(10000).ContinueWith(t => VerifyStatusServiceToGuardian());
+            Task.Delay(10000).ContinueWith(t => ObserverGuardianEvent(null, null));
         }
 
         private bool IsHourToUpdate()
@@ -352,9 +352,8 @@ namespace PelsaRel
             try
             {
                 if (!updater) return;
-                // ForEach does not await the async lambda, so the finally block turns the timer
-                // back on before the uploads finish.
-                controller.GetServer(controller.GetApplicationID()).DataBases.ForEach(async db =>
+                // The timer is turned back on once every upload has finished or failed.
+                Task.WhenAll(controller.GetServer(controller.GetApplicationID()).DataBases.Select(async db =>
                 {
                     if (!string.IsNullOrEmpty(db.BackupSettings.TempDirectory))
                     {
@@ -363,12 +362,12 @@ namespace PelsaRel
                         {
                             var zippedFile = controller.CompressFile(file);
                             await controller.UploadBackup(zippedFile, DateTime.Now, "Agendamento");
-                            // Only the compressed copy is deleted here. The .inside file stays in
-                            // TempDirectory.
+                            // CompressFile has deleted the .inside file; the compressed copy is
+                            // deleted here.
                             File.Delete(zippedFile);
                         }
                     }
-                });
+                })).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {

@@ -20,7 +20,7 @@ namespace PelsaRel
         /// </summary>
         public static ServiceStates GetServiceState(string serviceName)
         {
-            ServiceController serviceController = new ServiceController(serviceName);
+            using ServiceController serviceController = new ServiceController(serviceName);
             try
             {
                 switch (serviceController.Status)
@@ -132,7 +132,7 @@ namespace PelsaRel
                 
                 if ((state != ServiceStates.SERVICE_NOT_INSTALLED) && (state != ServiceStates.SERVICE_RUNNING) && (state != ServiceStates.SERVICE_START_PENDING))
                 {
-                    ServiceController serviceController = new ServiceController(fullServiceName);
+                    using ServiceController serviceController = new ServiceController(fullServiceName);
 
                     // This compares references, so only the shared empty array from the
                     // parameterless overload takes the argument-free start; any other array, even
@@ -223,8 +223,8 @@ namespace PelsaRel
         {
             try
             {
-                // Success means sc.exe printed something without the word "exception"; only then
-                // is the service logged as installed and started.
+                // Success means sc.exe printed something without the word "exception" or FAILED;
+                // only then is the service logged as installed and started.
                 bool success = ExecuteInstallServiceCommand(serviceName, directoryPath, instanceName);
                 if (success)
                 {
@@ -269,7 +269,11 @@ namespace PelsaRel
                     LogTypesService.Uninstall,
                     (string[])null);
 
-                UninstallServiceCommand(serviceName, instanceName);
+                if (!UninstallServiceCommand(serviceName, instanceName))
+                    LogsCyviRel.Write(LogLevels.Error, 
+                        serviceName, 
+                        LogTypesService.UninstallError,
+                        (string[])null);
             }
             catch (Exception error)
             {
@@ -308,6 +312,9 @@ namespace PelsaRel
                     // quoted executable path is kept.
                     if (serviceLocation.StartsWith("\""))
                         serviceLocation = Regex.Match(serviceLocation, "\"([^\"]+)\"").Groups[1].Value;                  
+                    // An unquoted path may carry arguments after the executable.
+                    else if (serviceLocation.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase) > 0)
+                        serviceLocation = serviceLocation.Substring(0, serviceLocation.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase) + 4);
 
                     // Environment variables in the path, such as %SystemRoot%, are expanded before
                     // reading the file version.
@@ -362,7 +369,7 @@ namespace PelsaRel
         {
             string instanceNameExtension = string.IsNullOrWhiteSpace(instanceName) ? string.Empty : "_" + instanceName;
 
-            Process p = new Process();
+            using Process p = new Process();
             ProcessStartInfo pInfo = new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -379,8 +386,10 @@ namespace PelsaRel
             p.Start();
 
             string output = p.StandardOutput.ReadToEnd();
-            // An empty output or one mentioning "exception" in any letter case counts as failure.
-            return output != "" && !output.ToLower().Contains("exception");
+            p.WaitForExit();
+            // An empty output, one mentioning "exception" in any letter case or a FAILED one counts
+            // as failure.
+            return output != "" && !output.ToLower().Contains("exception") && !output.Contains("FAILED");
         }
 
         private static bool ExecuteInstallServiceCommand(string serviceName, string directoryPath, string instanceName)
@@ -393,7 +402,7 @@ namespace PelsaRel
 
             string instanceNameExtension = string.IsNullOrWhiteSpace(instanceName) ? string.Empty : "_" + instanceName;
 
-            Process p = new Process();
+            using Process p = new Process();
             ProcessStartInfo pInfo = new ProcessStartInfo
             {
                 WindowStyle = ProcessWindowStyle.Hidden,
@@ -410,8 +419,9 @@ namespace PelsaRel
             p.Start();
 
             string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
 
-            return output != "" && !output.ToLower().Contains("exception");
+            return output != "" && !output.ToLower().Contains("exception") && !output.Contains("FAILED");
         }        
 
         public static bool ServiceExists(string serviceName, string instanceName = "")
@@ -427,18 +437,19 @@ namespace PelsaRel
         /// </summary>
         private static string FindService(string serviceName)
         {
-            var lines = Process.Start(
+            using var process = Process.Start(
                 new ProcessStartInfo(@"sc.exe")
                 {
                     Arguments = "queryex type=service state=all",
                     CreateNoWindow = true,
                     RedirectStandardOutput = true,
                     UseShellExecute = false
-                })
+                });
+            var lines = process
             .StandardOutput.ReadToEnd()
                 .Split(new[] { "\r\n" }, StringSplitOptions.None)
                 .Where(line => line.IndexOf(serviceName, StringComparison.OrdinalIgnoreCase) >= 0);
-            var output = string.Concat(lines);
+            var output = string.Join(":", lines);
 
             // Lines are joined and split on colons; the final match is case-sensitive, unlike the
             // line filter above.

@@ -33,25 +33,38 @@ namespace PelsaRel.ApiClient
 
         /// <summary>
         /// Each call makes a new HttpClient with a 30-minute timeout. Any non-500 response body,
-        /// errors included, is deserialized as T.
+        /// errors included, is deserialized as T, and so is the last 500 once the tries run out.
         /// </summary>
-        public async Task<T?> SendRequest<T>(HttpRequestMessage request)
+        public async Task<T?> SendRequest<T>(HttpRequestMessage request, int tries = 3)
         {
             using var httpClient = new HttpClient()
             {
                 Timeout = TimeSpan.FromMinutes(30)
             };
-            var response = await httpClient.SendAsync(request);
+            // A copy is sent, so the request can be sent again.
+            var response = await httpClient.SendAsync(await CopyRequest(request));
 
-            if (response.StatusCode.Equals(HttpStatusCode.InternalServerError))
+            if (response.StatusCode.Equals(HttpStatusCode.InternalServerError) && tries > 1)
             {
-                // A 500 response resends the same request object with no limit on the number of
-                // tries.
-                return await this.SendRequest<T?>(request);
+                return await this.SendRequest<T?>(request, tries - 1);
             }
 
             var jsonResponse = await response.Content.ReadAsStringAsync();
             return JsonConvert.DeserializeObject<T>(jsonResponse);
+        }
+
+        private static async Task<HttpRequestMessage> CopyRequest(HttpRequestMessage request)
+        {
+            var copy = new HttpRequestMessage(request.Method, request.RequestUri);
+            foreach (var header in request.Headers)
+                copy.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            if (request.Content != null)
+            {
+                copy.Content = new ByteArrayContent(await request.Content.ReadAsByteArrayAsync());
+                foreach (var header in request.Content.Headers)
+                    copy.Content.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            }
+            return copy;
         }
 
         public async Task<B2AuthorizationOutput?> Authorization()
@@ -129,7 +142,7 @@ namespace PelsaRel.ApiClient
             };
 
             request.Headers.TryAddWithoutValidation("Authorization", uploadUrl.Token);
-            request.Headers.Add("X-Bz-File-Name", input.FileName);
+            request.Headers.Add("X-Bz-File-Name", Uri.EscapeDataString(input.FileName));
             request.Headers.Add("X-Bz-Content-Sha1", fileSha1);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/zip");
             request.Content.Headers.ContentLength = fileBytes.Length;
@@ -162,7 +175,7 @@ namespace PelsaRel.ApiClient
                 }
 
                 // The file is reopened for each part and positioned at the running offset.
-                using (var fileReader = File.Open(input.FileDirectory, FileMode.Open))
+                using (var fileReader = File.Open(input.FileDirectory, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     fileReader.Seek(totalSent, SeekOrigin.Begin);
                     // The partSize cast to int is safe because partSize is never above
@@ -244,9 +257,7 @@ namespace PelsaRel.ApiClient
 
             request.Headers.TryAddWithoutValidation("Authorization", authorization.Token);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            // Setting the length from string.Length matches the byte count only while the JSON is
-            // ASCII.
-            request.Content.Headers.ContentLength = inputJson.Length;
+            request.Content.Headers.ContentLength = Encoding.UTF8.GetByteCount(inputJson);
 
             return await SendRequest<B2StartLargFileOutput?>(request);
         }

@@ -37,6 +37,7 @@ namespace WinTools
         public string Name;
         public string BinPath;
         public string Start;
+        public string DisplayName;
     }
 
     public class State
@@ -307,7 +308,9 @@ namespace WinTools
                         return "[SC] CreateService FAILED 1073:\r\n\r\nThe specified service already exists.\r\n\r\n";
                     var binPath = Option(words, "binpath=");
                     if (binPath == "") binPath = words[words.FindIndex(w => w.Equals("binpath=", StringComparison.OrdinalIgnoreCase)) + 1];
-                    state.Services.Add(new Service { Name = name, BinPath = binPath, Start = Option(words, "start=") });
+                    var displayName = Option(words, "displayname=");
+                    if (displayName == "") displayName = words[words.FindIndex(w => w.Equals("displayname=", StringComparison.OrdinalIgnoreCase)) + 1];
+                    state.Services.Add(new Service { Name = name, BinPath = binPath, Start = Option(words, "start="), DisplayName = displayName });
                     return "[SC] CreateService SUCCESS\r\n";
                 case "delete":
                     var service = state.Services.FirstOrDefault(s => s.Name.Equals(words[1], StringComparison.OrdinalIgnoreCase));
@@ -316,7 +319,7 @@ namespace WinTools
                     return "[SC] DeleteService SUCCESS\r\n";
                 case "queryex":
                     return string.Join("\r\n", state.Services.Select(s =>
-                        $"\r\nSERVICE_NAME: {s.Name}\r\nDISPLAY_NAME: {s.Name}\r\n        TYPE               : 10  WIN32_OWN_PROCESS\r\n        STATE              : 1  STOPPED\r\n        PID                : 0"));
+                        $"\r\nSERVICE_NAME: {s.Name}\r\nDISPLAY_NAME: {s.DisplayName ?? s.Name}\r\n        TYPE               : 10  WIN32_OWN_PROCESS\r\n        STATE              : 1  STOPPED\r\n        PID                : 0"));
             }
             return "ERROR: unknown sc command " + words[0];
         }

@@ -3,6 +3,7 @@ using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.CSharp;
@@ -115,9 +116,12 @@ namespace PelsaRel.Tests
             {
                 stubs.Publish("CertificadoSSL", "FFEE0000000000000000000000000000000000AA", ("sollanix.net.pfx", "pfx2"));
                 Assert.False(CertificateController.IsUpdated(8460));
-                var result = true;
+                bool? result = null;
                 CertificateController.UpdateCertificate(mobile, ok => result = ok);
-                Assert.True(result && CertificateController.IsUpdated(8460));
+                Assert.True(result == true && CertificateController.IsUpdated(8460));
+                result = null;
+                CertificateController.InstallCertificate(mobile, ok => result = ok);
+                Assert.True(result);
 
                 stubs.Publish("CertificadoSSL", "FFEE0000000000000000000000000000000000BB", ("sollanix.net.pfx", "pfx3"));
                 await Controller.AtualizarCertificadoSSLAsync(new[] { mobile });
@@ -158,6 +162,11 @@ namespace PelsaRel.Tests
             File.WriteAllText(folder + "\\Worker22.exe", "exe");
             ServicesController.Install("Worker22", folder, "loja");
             Assert.True(ServicesController.ServiceExists("Worker22", "loja"));
+            var installs = Regex.Matches(Stubs.TodaysLog(), Regex.Escape("automaticamente (Worker22)")).Count;
+            ServicesController.Install("Worker22", folder, "loja");
+            Assert.Equal(installs, Regex.Matches(Stubs.TodaysLog(), Regex.Escape("automaticamente (Worker22)")).Count);
+            Tool("sc.exe", "create Viewer22 displayname= \"Viewer22 Service\" binpath= x.exe");
+            Assert.True(ServicesController.ServiceExists("Viewer22"));
             Assert.False(ServicesController.ServiceExists("Worker22"));
             Assert.Equal(ServiceStates.SERVICE_NOT_INSTALLED, ServicesController.GetServiceState("Worker22_loja"));
             Assert.Equal("1.1", ServicesController.GetServiceVersion("CyviRelGuardian"));

@@ -15,9 +15,7 @@ namespace PelsaRel.Tests
             var marker = Guid.NewGuid().ToString("N");
             LogsCyviRel.Write(LogLevels.Information, "J27", LogTypes.Information, new[] { marker, "second" });
 
-            var file = Path.Combine(Folder, DateTime.Now.ToString("yyyyMMdd") + ".txt");
-            using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var text = new StreamReader(stream).ReadToEnd();
+            var text = Stubs.TodaysLog();
             Assert.Contains("Processo (J27) " + marker + "; second", text);
         }
 

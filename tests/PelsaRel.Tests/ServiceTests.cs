@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using PelsaRel.Models;
@@ -70,10 +71,13 @@ namespace PelsaRel.Tests
 
             service.ObserverUploadTimerEvent(null, null);
             var stored = Path.Combine(stubs.DataFolder, "api", "b2", "backup", loja.Id, Path.GetFileNameWithoutExtension(made[0]) + ".zip");
-            Func<bool> recorded = () => stubs.State()["backups"]?.Any(b => (string)b["databaseId"] == loja.Id && (string)b["executedBy"] == "Agendamento") ?? false;
-            for (var i = 0; i < 100 && !recorded(); i++) Thread.Sleep(100);
-            Assert.True(recorded() && File.Exists(stored));
+            // The tick ends once its uploads have: an upload failing midway is logged by the tick.
+            Assert.True(stubs.State()["backups"]?.Any(b => (string)b["databaseId"] == loja.Id && (string)b["executedBy"] == "Agendamento") == true && File.Exists(stored));
             File.Delete(made[0]);
+            var failures = Regex.Matches(Stubs.TodaysLog(), "Banco de dados não encontrado").Count;
+            File.WriteAllText(Path.Combine(temp, "semBanco_01.inside"), "x");
+            service.ObserverUploadTimerEvent(null, null);
+            Assert.Equal(failures + 1, Regex.Matches(Stubs.TodaysLog(), "Banco de dados não encontrado").Count);
 
             service.ObserverBackupTimerEvent(null, null);
             Thread.Sleep(3000);

@@ -87,6 +87,13 @@ namespace PelsaRel.Tests
 
         public JObject Tools() => JObject.Parse(File.ReadAllText(Path.Combine(DataFolder, "wintools.json")));
 
+        /// <summary>The agent's log of today (Logs/yyyyMMdd.txt), read while the agent may still write it.</summary>
+        public static string TodaysLog()
+        {
+            using var stream = new FileStream(Path.Combine(Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory), "Logs", DateTime.Now.ToString("yyyyMMdd") + ".txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(stream).ReadToEnd();
+        }
+
         /// <summary>
         /// Publishes a package in the API stand-in's catalog: a zip of the given files, or the one
         /// file itself when its name does not end in a folder-less zip (certificates, setups).

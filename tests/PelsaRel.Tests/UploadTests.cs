@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using PelsaRel.ApiClient.Commands;
 using PelsaRel.Models;
@@ -59,6 +61,30 @@ namespace PelsaRel.Tests
             var output = await B2ApiController.Instance.B2Client.UploadLargeFile(new B2UploadInput().SetFileDirectory(file).SetFileName("backup/large/large.zip"));
             Assert.Equal("backup/large/large.zip", output.FileName);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(Stored("backup/large/large.zip")));
+        }
+
+        [Fact]
+        public async Task J21_RequestIsSentAgainAfterAServerError()
+        {
+            var port = Stubs.FreePort();
+            using var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            var served = Task.Run(() =>
+            {
+                foreach (var (status, body) in new[] { (500, "{}"), (200, "{\"apiUrl\":\"again\"}") })
+                {
+                    var context = listener.GetContext();
+                    context.Response.StatusCode = status;
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+            });
+            var request = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{port}/b2api/v2/b2_authorize_account") { Content = new StringContent("{}") };
+
+            var output = await B2ApiController.Instance.B2Client.SendRequest<B2AuthorizationOutput>(request);
+            Assert.Equal("again", output.ApiUrl);
         }
 
         [Fact]
