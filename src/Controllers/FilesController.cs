@@ -55,6 +55,7 @@ namespace PelsaRel.Controllers
                 };
                 webClient.DownloadProgressChanged += (s, t) => progress?.Invoke(t.ProgressPercentage);
                 webClient.DownloadFileCompleted += completedDownloadEvent;
+                webClient.DownloadFileCompleted += (s, t) => webClient.Dispose();
                 webClient.DownloadFileAsync(new Uri(ApplicationController.Instancia.ProjectHandler.GetFtpPath(projectName)), GetPath(PathTypes.DOWNLOAD) + projectName + ".zip");
             }
             catch (Exception e)
@@ -70,7 +71,7 @@ namespace PelsaRel.Controllers
             {
                 ClientProjectsTypes.GetType(projectName);
 
-                WebClient webClient = new WebClient
+                using WebClient webClient = new WebClient
                 {
                     Headers =
                     {
@@ -133,11 +134,13 @@ namespace PelsaRel.Controllers
                 };
                 webClient.DownloadProgressChanged += (s, t) => progress.Invoke(t.ProgressPercentage);
                 webClient.DownloadFileCompleted += completedDownloadEvent;
+                webClient.DownloadFileCompleted += (s, t) => webClient.Dispose();
                 webClient.DownloadFileAsync(new Uri(projectPath), GetPath(PathTypes.DOWNLOAD, "CyviRelForm") + "CyviRelSetup.exe");
             }
             catch (Exception e)
             {
                 LogsCyviRel.Write(LogLevels.Error, "CyviRelForm", LogTypes.Error, $"DOWNLOAD ERROR: {e.Message}");
+                completedDownloadEvent?.Invoke(null, new AsyncCompletedEventArgs(e, false, null));
             }
         }
         public static void DownloadCertificate(string nomeProjeto, string nomeCertificado)
@@ -145,7 +148,7 @@ namespace PelsaRel.Controllers
             try
             {
                 string projectPath = ApplicationController.Instancia.ProjectHandler.GetFtpPath(nomeProjeto);
-                WebClient webClient = new WebClient
+                using WebClient webClient = new WebClient
                 {
                     Headers =
                     {
@@ -224,7 +227,8 @@ namespace PelsaRel.Controllers
                 if (ignoredFiles == null)
                     ignoredFiles = new List<string>();
 
-                BackupFiles(projectName, destPath);
+                if (!BackupFiles(projectName, destPath))
+                    return false;
                 string[] files = GetFilesPath(PathTypes.DOWNLOAD, projectName);
 
                 if (!Directory.Exists(destPath))
@@ -350,7 +354,9 @@ namespace PelsaRel.Controllers
                 Clean(PathTypes.BACKUP, folderName);
                 GetFilesPath(PathTypes.DOWNLOAD, projectName);
                 GetDirectoriesPath(PathTypes.DOWNLOAD, projectName);
-                MoveDirectory(path, GetPath(PathTypes.BACKUP, folderName));
+                // A folder not installed yet has nothing to back up.
+                if (Directory.Exists(path))
+                    MoveDirectory(path, GetPath(PathTypes.BACKUP, folderName));
 
                 return true;
             }
@@ -473,6 +479,7 @@ namespace PelsaRel.Controllers
             catch (Exception e)
             {
                 LogsCyviRel.Write(LogLevels.Error, origin, LogTypes.Error, $"Move Directory: {e.Message}");
+                throw;
             }
         }
         public static bool CleanDirIntegraService(string projectId, string basePath)
@@ -512,10 +519,10 @@ namespace PelsaRel.Controllers
         }
         public static bool IsExtractedAndAtualized(string projectName)
         {
-            if (!File.Exists(GetPath(PathTypes.DOWNLOAD, projectName)))
+            if (!Directory.Exists(GetPath(PathTypes.DOWNLOAD) + projectName))
                 return false;
 
-            DateTime criacao = File.GetCreationTime(GetPath(PathTypes.DOWNLOAD, projectName));
+            DateTime criacao = Directory.GetCreationTime(GetPath(PathTypes.DOWNLOAD) + projectName);
 
             //Verifica se a data e menor doq a data atual no dia (para reconhecer extracações velhos)
             if (criacao.Date < DateTime.Now.Date)

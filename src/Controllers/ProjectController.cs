@@ -28,7 +28,7 @@ namespace PelsaRel.Controllers
             var projetoAPI = (APIClientProject) project;
             var dataBase = ApplicationController.Instancia.Server.DataBases.Find(x => x.Id == project.DataBase);
 
-            return AppCmd.SiteExists(projetoAPI.SiteName) && Directory.Exists(projetoAPI.DirectoryPath) && dataBase.Status;
+            return AppCmd.SiteExists(projetoAPI.SiteName) && Directory.Exists(projetoAPI.DirectoryPath) && (dataBase?.Status ?? false);
         }
 
         private static bool TesteDesktopApplication(ClientProject project, Server server)
@@ -42,7 +42,7 @@ namespace PelsaRel.Controllers
         {
             var setupExeProject = (SetupExeProject)project;
             var dataBase = ApplicationController.Instancia.Server.DataBases.Find(x => x.Id == project.DataBase);
-            return Directory.Exists(setupExeProject.DirectoryPath) && Directory.GetFiles(setupExeProject.DirectoryPath, "*.exe").Length > 0 && dataBase.Status;
+            return Directory.Exists(setupExeProject.DirectoryPath) && Directory.GetFiles(setupExeProject.DirectoryPath, "*.exe").Length > 0 && (dataBase?.Status ?? false);
         }
 
         private static bool TesteIntegraChild(ClientProject project)

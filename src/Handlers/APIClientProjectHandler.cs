@@ -456,9 +456,9 @@ namespace PelsaRel.Handlers
                     // length, which throws; ConfigProjectDataBase catches and logs it.
                     int start = line.IndexOf("value=\"") + 7;
                     int end = line.LastIndexOf("\"");
-                    // Replace swaps every occurrence of the old value on the line, and the next
-                    // step swaps every identical line in the whole file, not just this one.
-                    string newText = line.Replace(line.Substring(start, (end - start)), KVPair.Value);
+                    // The old value, even an empty one, is swapped in place; the next step swaps
+                    // every identical line in the whole file, not just this one.
+                    string newText = line.Remove(start, end - start).Insert(start, KVPair.Value);
                     appText = appText.Replace(line, newText);
                     // Only the first matching key is applied per line, so a line whose key text
                     // contains two of these names is set from whichever was added to the

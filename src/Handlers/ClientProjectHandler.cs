@@ -429,7 +429,7 @@ namespace PelsaRel.Handlers
 
                 // Se o projeto já estiver baixado faz  atualiz o Unzip
 
-                if (FilesController.IsExtractedAndAtualized(project.ProjectID))
+                if (!FilesController.IsExtractedAndAtualized(project.ProjectID))
                 {
                     progress.Invoke("Descompactando Arquivos", 70);
                     if (!FilesController.Unzip(project.ProjectID))
@@ -446,7 +446,7 @@ namespace PelsaRel.Handlers
                     return;
                 }
 
-                if (!FilesController.ReplaceFiles(project.ProjectID, project.DirectoryPath, ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
+                if (!FilesController.ReplaceFiles(project.ProjectID, project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath()), ClientProjectsTypes.GetIgnoredFilesToUpdate(project.ProjectID)))
                 {
                     finishEvent(false, "Erro ao substituir arquivos");
                     return;

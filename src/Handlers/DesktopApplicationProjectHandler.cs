@@ -172,9 +172,9 @@ namespace PelsaRel.Handlers
             atualizacaoBancoDados.CreateDatabase(controller.Server, desktopApplicationProject);
             atualizacaoBancoDados.CreateTables(controller.Server, desktopApplicationProject);
 
-            if (!Directory.Exists(project.DirectoryPath))
+            if (!Directory.Exists(project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath())))
             {
-                Directory.CreateDirectory(project.DirectoryPath);
+                Directory.CreateDirectory(project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath()));
             }
 
             return true; 
@@ -190,9 +190,9 @@ namespace PelsaRel.Handlers
                     atualizacaoBancoDados.CreateDatabase(controller.Server, desktopApplicationProject);
                     atualizacaoBancoDados.CreateTables(controller.Server, desktopApplicationProject);
 
-                    if (!Directory.Exists(project.DirectoryPath))
+                    if (!Directory.Exists(project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath())))
                     {
-                        Directory.CreateDirectory(project.DirectoryPath);
+                        Directory.CreateDirectory(project.DirectoryPath.Replace(@"%TEMP%\", Path.GetTempPath()));
                     }
 
                     return true;

@@ -47,7 +47,8 @@ namespace PelsaRel.Handlers
             {
                 LogsCyviRel.Write(LogLevels.Information, "DOWNLOAD", LogTypes.Information, "Download Concluído");
 
-                FilesController.Unzip(projectName);
+                if (y.Error != null || !FilesController.Unzip(projectName))
+                    return;
                 if (projectType == ProjectTypes.SERVICE)
                 {
                     ServicesController.Stop(projectName);
@@ -63,6 +64,7 @@ namespace PelsaRel.Handlers
                     if (ServicesController.ServiceIsRunning("CyviRelGuardian"))
                     {
                         ServicesController.Stop("CyviRelGuardian");
+                        ServicesController.Start("CyviRelGuardian");
                     }
                     else
                     {

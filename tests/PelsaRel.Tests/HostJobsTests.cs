@@ -138,6 +138,7 @@ namespace PelsaRel.Tests
         {
             var mobile = InstalledApi("WebApiMobile", "Mobile19", 8070, null, 0);
             Assert.True(ProjectController.TestarConfiguracaoProjeto(mobile, Controller.Server));
+            Assert.False(ProjectController.TestarConfiguracaoProjeto(mobile.SetDataBase("sem-banco"), Controller.Server));
             AppCmd.StopSite("Mobile19");
             Assert.False(ProjectController.TestarConfiguracaoProjeto(mobile, Controller.Server));
 
@@ -152,6 +153,7 @@ namespace PelsaRel.Tests
             Assert.False(ProjectController.TestarConfiguracaoProjeto(hub, Controller.Server));
             File.WriteAllText(child.DirectoryPath + "\\MessageHubManager.exe", "x");
             Assert.True(ProjectController.TestarConfiguracaoProjeto(hub, Controller.Server));
+            Assert.False(ProjectController.TestarConfiguracaoProjeto(hub.SetDataBase("sem-banco"), Controller.Server));
         }
 
         [Fact]

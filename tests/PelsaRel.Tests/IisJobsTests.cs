@@ -15,7 +15,7 @@ namespace PelsaRel.Tests
     [Collection("stubs")]
     public class IisJobsTests
     {
-        private const string WebConfig = "<configuration>\n  <appSettings>\n    <add key=\"servidor\" value=\"S?\" />\n    <add key=\"database\" value=\"D?\" />\n    <add key=\"usuarioBanco\" value=\"U?\" />\n    <add key=\"senhaBanco\" value=\"P?\" />\n    <add key=\"conexaoMoni\" value=\"M?\" />\n  </appSettings>\n</configuration>\n";
+        private const string WebConfig = "<configuration>\n  <appSettings>\n    <add key=\"servidor\" value=\"S?\" />\n    <add key=\"database\" value=\"D?\" />\n    <add key=\"usuarioBanco\" value=\"U?\" />\n    <add key=\"senhaBanco\" value=\"P?\" />\n    <add key=\"conexaoMoni\" value=\"\" />\n  </appSettings>\n</configuration>\n";
         private readonly Stubs stubs;
         private ApplicationController Controller => ApplicationController.Instancia;
         private string Database => Controller.Server.DataBases[0].Id;
@@ -72,12 +72,14 @@ namespace PelsaRel.Tests
             Assert.Equal("Mobile10", (string)site["AppPool"]);
             var tools = stubs.Tools();
             Assert.Contains(8010, tools["FirewallPorts"].Values<int>());
+            Assert.True(AppCmd.PortIsAvailable(80));
+            Assert.False(AppCmd.PortIsAvailable(8010));
             Assert.Equal("A1B2C3D4E5F60718293A4B5C6D7E8F9012345678", (string)tools["SslCerts"]["0.0.0.0:8410"]);
             Assert.Equal("2.0.0", Controller.Server.Projects.Single(p => p.DirectoryPath == mobile.DirectoryPath).CurrentVersion);
 
             var integra = Installed("IntegraServiceWebApi", "Integra10", 8011);
             Assert.Contains("key=\"usuarioBanco\" value=\"" + PelsaRel.Functions.Encryption.AppSettingsCrypt("sa") + "\"", Read(integra.DirectoryPath, "AppSettings.config"));
-            Assert.DoesNotContain("M?", Read(integra.DirectoryPath, "AppSettings.config"));
+            Assert.DoesNotContain("value=\"\"", Read(integra.DirectoryPath, "AppSettings.config"));
             Assert.Contains(stubs.Tools()["RegisteredDlls"].Values<string>(), d => d.EndsWith("DllFuncoes/DLLFuncoesService.dll"));
 
             var onPremises = Installed("OnPremises", "OnPrem10", 0, "onprem10", 8412);
@@ -114,6 +116,13 @@ namespace PelsaRel.Tests
             Assert.True(history.FindLastIndex(h => h.EndsWith("STOP SITE Mobile11b")) < history.FindLastIndex(h => h.EndsWith("START SITE Mobile11b")));
             Assert.Equal("Started", (string)Site("Mobile11")["State"]);
             Assert.Equal(new[] { "2.1.0", "2.1.0" }, Controller.Server.Projects.Where(p => p.ProjectID == "WebApiMobile" && p.DirectoryPath.Contains("Mobile11")).Select(p => p.CurrentVersion));
+
+            // A file that cannot be copied stops the update before anything is replaced.
+            stubs.Publish("WebApiMobile", "2.2.0", ("WebApiMobileVersion.txt", "2.2.0"), ("Web.config", "<configuration />"), ("bin/Api.dll", "v22"));
+            using (new FileStream(first.DirectoryPath + "\\bin\\Api.dll", FileMode.Open, FileAccess.Read, FileShare.None))
+                Assert.False(Stubs.Run(finish => new ProjectHandlerFactory(Controller.Server, first).Update(finish)));
+            Assert.Equal("2.1.0", Read(first.DirectoryPath, "WebApiMobileVersion.txt"));
+            Assert.Equal("2.1.0", Reloaded(first).CurrentVersion);
             stubs.Publish("WebApiMobile", "2.0.0", ("WebApiMobileVersion.txt", "2.0.0"), ("Web.config", WebConfig), ("bin/Api.dll", "v2"));
         }
 
