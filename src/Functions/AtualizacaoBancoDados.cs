@@ -156,6 +156,10 @@ namespace PelsaRel.Functions
                 try { this.Rollback(); } catch { }
                 throw;
             }
+            finally
+            {
+                this.conexaoBancoAtualizacao.Dispose();
+            }
         }
 
         private void DeleteTempFiles(DesktopApplicationProject project)
@@ -433,6 +437,7 @@ namespace PelsaRel.Functions
             }
             finally
             {
+                this.conexaoBancoAtualizacao.Dispose();
                 this.DeleteTempFiles(project);
             }
         }

@@ -129,7 +129,7 @@ namespace PelsaRel.Functions
                     logText = "Serviço iniciado";
                     break;
                 case LogTypesService.StartError:
-                    logText = "Serviço iniciado";
+                    logText = "Não foi possível iniciar o serviço";
                     break;
                 case LogTypesService.Stop:
                     logText = "Serviço pausado";

@@ -157,7 +157,8 @@ namespace PelsaRel.Models
 
                 var output = process.StandardOutput.ReadToEnd();
 
-                return (string.IsNullOrEmpty(output));
+                // Only a local address ending in this very port counts as in use.
+                return !output.Split('\n').Any(line => line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(1)?.EndsWith(":" + port) ?? false);
             }
             catch (Exception ex)
             {
@@ -491,8 +492,9 @@ namespace PelsaRel.Models
 
             process.StartInfo = processCommand;
             process.Start();
+            output = process.StandardOutput.ReadToEnd();
 
-            return (!string.IsNullOrEmpty(output) || !output.Contains("ERROR"));
+            return (!string.IsNullOrEmpty(output) && !output.Contains("ERROR"));
         }
 
         public static void RegistraDll(string fileDirectory)

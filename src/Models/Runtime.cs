@@ -18,7 +18,8 @@ namespace PelsaRel.Models
 
         public virtual bool IsInstalledVersion()
         {
-            return Registry.LocalMachine.OpenSubKey(RegistryPath) != null;
+            using var key = Registry.LocalMachine.OpenSubKey(RegistryPath);
+            return key != null;
         }
     }
 
@@ -32,7 +33,7 @@ namespace PelsaRel.Models
 
         private static void Download(string downloadAdress, string destinationPath)
         {
-            var webclient = new WebClient { Headers = { ["Cache-Control"] = "no-cache" } };
+            using var webclient = new WebClient { Headers = { ["Cache-Control"] = "no-cache" } };
             webclient.DownloadFileCompleted += (sender, eventArgs) => (sender as WebClient).Dispose();
 
             webclient.DownloadFile(new Uri(downloadAdress), destinationPath);
@@ -40,7 +41,7 @@ namespace PelsaRel.Models
 
         private static void Install(string fileName)
         {
-            var installProcess = new System.Diagnostics.Process();
+            using var installProcess = new System.Diagnostics.Process();
             installProcess.StartInfo.FileName = fileName;
             installProcess.StartInfo.Arguments = "/quiet";
             installProcess.Start();

@@ -7,8 +7,9 @@ namespace PelsaRel.Models
     {
         public RuntimeNet8() : base()
         {
-            // The registry path looks under the x86 installed-versions node.
-            RegistryPath = @"SOFTWARE\dotnet\Setup\InstalledVersions\x86\sharedhost";
+            // The registry path looks under the x64 installed-versions node, which the x64 installer
+            // writes.
+            RegistryPath = @"SOFTWARE\dotnet\Setup\InstalledVersions\x64\sharedhost";
             FileName = "dotnet-runtime-8.0.10-win-x64.exe";
             DownloadUrl = $"https://download.visualstudio.microsoft.com/download/pr/f55ed80e-ba58-4ac8-a2b3-f2227cd628de/6fabf1c613cf9386d14ddbaaca1a5eb8/{FileName}";
         }

@@ -40,6 +40,8 @@ namespace PelsaRel.Tests
         public void J15_DesktopApplicationIsKeptInSqlServer()
         {
             stubs.Publish("GRDesktop", "6.0.0", ("GRDesktopVersion.txt", "6.0.0"), ("GRDesktop.exe", "exe 6.0"), ("lib/Report.dll", "dll"));
+            // Its folder is made in the temp path, never as a literal "%TEMP%" folder.
+            if (Directory.Exists("%TEMP%\\GRDesktop")) Directory.Delete("%TEMP%\\GRDesktop", true);
             var desktop = new DesktopApplicationProject("GRDesktop");
             desktop.SetDataBase(Loja.Id);
 
@@ -60,6 +62,7 @@ namespace PelsaRel.Tests
             Assert.True(handler.IsUpdated());
             Assert.Equal(3, Rows("loja_atualizador", "SELECT COUNT(1) FROM Arquivos"));
             Assert.Equal("6.1.0", Controller.Server.Projects.Single(p => p.ClientProjectID == stored.ClientProjectID).CurrentVersion);
+            Assert.False(Directory.Exists("%TEMP%\\GRDesktop"));
 
             var filial = Registered("filial15");
             stored = (DesktopApplicationProject)Controller.Server.Projects.Single(p => p.ClientProjectID == stored.ClientProjectID);

@@ -208,7 +208,7 @@ namespace PelsaRel.Tests
         public void J25_RuntimeIsInstalledOnlyWithVersionEight()
         {
             var net8 = new RuntimeNet8();
-            var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(net8.RegistryPath);
+            var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\dotnet\Setup\InstalledVersions\x64\sharedhost");
             try
             {
                 key.SetValue("Version", "7.0.20");

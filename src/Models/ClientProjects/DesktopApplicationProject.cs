@@ -11,13 +11,12 @@ namespace PelsaRel.Models.ClientProjects
         public DesktopApplicationProject(string projectID) : base()
         {
             SetProjectID(projectID);
-            // The "%TEMP%" text is combined as a literal folder name and is not expanded to the
-            // temp path, so the directory is created relative to the current working directory.
+            // The path keeps the "%TEMP%" text; the folder is created in the temp path it stands for.
             SetDirectoryPath("%TEMP%\\" + projectID);
 
-            if (!Directory.Exists(DirectoryPath))
+            if (!Directory.Exists(DirectoryPath.Replace("%TEMP%\\", Path.GetTempPath())))
             {
-                Directory.CreateDirectory(DirectoryPath);
+                Directory.CreateDirectory(DirectoryPath.Replace("%TEMP%\\", Path.GetTempPath()));
             }
         }
     }
