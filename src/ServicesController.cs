@@ -445,8 +445,7 @@ namespace PelsaRel
                     RedirectStandardOutput = true,
                     UseShellExecute = false
                 });
-            var lines = process
-            .StandardOutput.ReadToEnd()
+            var lines = process.StandardOutput.ReadToEnd()
                 .Split(new[] { "\r\n" }, StringSplitOptions.None)
                 .Where(line => line.IndexOf(serviceName, StringComparison.OrdinalIgnoreCase) >= 0);
             var output = string.Join(":", lines);
