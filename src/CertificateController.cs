@@ -3,9 +3,6 @@ using PelsaRel.Enums;
 using PelsaRel.Models;
 using PelsaRel.Models.ClientProjects;
 using System;
-using System;
-
-#pragma warning disable 0162
 
 namespace PelsaRel
 {

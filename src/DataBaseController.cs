@@ -4,8 +4,6 @@ using System.Linq;
 using System.Data.SqlClient;
 using PelsaRel.Models;
 
-#pragma warning disable 0162
-
 namespace PelsaRel
 {
     public class DataBaseController

@@ -11,8 +11,6 @@ using PelsaRel.Functions;
 using PelsaRel.Models;
 using PelsaRel.Models.ClientProjects;
 
-#pragma warning disable 0162
-
 namespace PelsaRel
 {
     /// <summary>
