@@ -251,7 +251,7 @@ namespace PelsaRel
 
         public bool RemoveProject(ClientProject project)
         {
-            var removed = ServerController.RemoveProjectInputProject(Server.Id, project);
+            var removed = ServerController.RemoveProject(Server.Id, project);
             RefreshServer(Server.Id);
             return removed;
         }
@@ -533,7 +533,7 @@ namespace PelsaRel
         {
             var host = Dns.GetHostEntry(Dns.GetHostName());
             var hostAddress = host.AddressList.FirstOrDefault(x => x.AddressFamily == AddressFamily.InterNetwork).ToString();
-            ServerController.UpdateServerId(Server.Id, hostAddress);
+            ServerController.UpdateServerIp(Server.Id, hostAddress);
         }
     }
 }

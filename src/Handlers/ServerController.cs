@@ -359,7 +359,7 @@ namespace PelsaRel.Handlers
             return ApiController.Instance.ApiClient.UpdateDatabaseProject(input);
         }
 
-        public bool RemoveProjectInputProject(string serverId, ClientProject project)
+        public bool RemoveProject(string serverId, ClientProject project)
         {
             var input = new RemoveProjectInput()
                 .SetServerId(serverId)
@@ -429,11 +429,11 @@ namespace PelsaRel.Handlers
         /// </summary>
         public async Task<B2UploadOutput> UploadFile(string fileName, string filePath)
         {
-            var response = new B2UploadInput()
+            var input = new B2UploadInput()
                 .SetFileDirectory(filePath)
                 .SetFileName(fileName);
 
-            return await B2ApiController.Instance.B2Client.UploadFile(response);
+            return await B2ApiController.Instance.B2Client.UploadFile(input);
         }
 
         /// <summary>
@@ -441,11 +441,11 @@ namespace PelsaRel.Handlers
         /// </summary>
         public async Task<B2UploadOutput> UploadLargeFile(string fileName, string filePath)
         {
-            var response = new B2UploadInput()
+            var input = new B2UploadInput()
                 .SetFileDirectory(filePath)
                 .SetFileName(fileName);
 
-            return await B2ApiController.Instance.B2Client.UploadLargeFile(response);
+            return await B2ApiController.Instance.B2Client.UploadLargeFile(input);
         }
 
         /// <summary>
@@ -453,20 +453,20 @@ namespace PelsaRel.Handlers
         /// </summary>
         public bool NewBackup(string dataBaseId, System.DateTime executedAt, string executedBy, string filePath, string serverId)
         {
-            var response = new NewBackupInput()
+            var input = new NewBackupInput()
                 .SetDataBaseId(dataBaseId)
                 .SetExecutedAt(executedAt)
                 .SetExecutedBy(executedBy)
                 .SetFilePath(filePath)
                 .SetServerId(serverId);
 
-            return ApiController.Instance.ApiClient.NewBackup(response);
+            return ApiController.Instance.ApiClient.NewBackup(input);
         }
 
         public bool UpdateDatabase(DataBase database, string serverId)
         {
             // The status is always sent as true, whatever the database's current status.
-            var response = new UpdateDatabaseInput()
+            var input = new UpdateDatabaseInput()
                 .SetDatabaseId(database.Id)
                 .SetName(database.Name)
                 .SetPassword(database.Password)
@@ -476,13 +476,13 @@ namespace PelsaRel.Handlers
                 .SetUnits(database.Unidades)
                 .SetUser(database.User);
 
-            return ApiController.Instance.ApiClient.UpdateDatabase(response);
+            return ApiController.Instance.ApiClient.UpdateDatabase(input);
         }
 
         /// <summary>
         /// Sends the given IP address as the server's IP.
         /// </summary>
-        public bool UpdateServerId(string serverId, string ipAddress)
+        public bool UpdateServerIp(string serverId, string ipAddress)
         {
             var request = new UpdateServerIpInput()
                 .SetServerId(serverId)

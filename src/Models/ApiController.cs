@@ -14,10 +14,10 @@ namespace PelsaRel.Models
         {
             get
             {
-                var cot = instance ?? new ApiController();
-                instance = cot;
+                var apiController = instance ?? new ApiController();
+                instance = apiController;
 
-                return cot;
+                return apiController;
             }
         }
 

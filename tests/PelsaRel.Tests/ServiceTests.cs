@@ -92,7 +92,7 @@ namespace PelsaRel.Tests
             Controller.AddProject(new PelsaRel.Models.ClientProjects.IntegraChildProject("portalservice", "/nao/existe").SetDataBase(db.Id));
             Controller.AddProject(new PelsaRel.Models.ClientProjects.IntegraChildProject("DashBoard", "/nao/existe/2").SetDataBase(db.Id));
             var projects = Controller.Server.Projects.Where(p => p.DirectoryPath.StartsWith("/nao/existe")).ToList();
-            Controller.ServerController.RemoveProjectInputProject(Controller.Server.Id, projects[0]);
+            Controller.ServerController.RemoveProject(Controller.Server.Id, projects[0]);
 
             service.ObserverProjectDatabaseEvent(null, null);
 
