@@ -215,7 +215,7 @@ namespace PelsaRel
         public static void Install(string serviceName, string path = "")
         {
             if (String.IsNullOrWhiteSpace(path))
-                Install(serviceName, AppDomain.CurrentDomain.BaseDirectory.ToString(), string.Empty);
+                Install(serviceName, AppDomain.CurrentDomain.BaseDirectory, string.Empty);
             else Install(serviceName, path, string.Empty);
         }
 
@@ -344,8 +344,6 @@ namespace PelsaRel
 
                         break;
                 }
-
-                var projectHandler = new Handlers.ProjectHandler();
 
                 // A missing version file is reported as "0.0.0" rather than as an error.
                 if (!System.IO.File.Exists(fullPath))

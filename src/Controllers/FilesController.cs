@@ -18,7 +18,7 @@ namespace PelsaRel.Controllers
     {
         public static string GetPath(PathTypes pathType = PathTypes.LOCAL, string projectName = null)
         {
-            string localPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.ToString()) + @"\";
+            string localPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + @"\";
             const string separator = @"\";
 
             if (pathType == PathTypes.LOCAL)

@@ -13,7 +13,7 @@ namespace PelsaRel.Functions
         /// BaseDirectory ends with a separator, so GetDirectoryName returns the base folder itself.
         /// For example "C:\App\" gives "C:\App\Logs".
         /// </summary>
-        private static readonly string LogPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.ToString()) + @"\Logs";
+        private static readonly string LogPath = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory) + @"\Logs";
 
         private static Serilog.Core.Logger log = null;
 

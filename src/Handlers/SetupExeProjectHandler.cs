@@ -54,7 +54,7 @@ namespace PelsaRel.Handlers
             return serviceName + "_" + instanceName;
         }
 
-        private object GetShortcutName(string name, string instanceName)
+        private string GetShortcutName(string name, string instanceName)
         {
             if (string.IsNullOrWhiteSpace(instanceName)) return name;
             return name + "_" + instanceName;

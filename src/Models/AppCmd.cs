@@ -52,7 +52,7 @@ namespace PelsaRel.Models
                 if (string.IsNullOrEmpty(output) || output.Contains("ERROR"))
                     return false;
 
-                processCommand.Arguments = "/c %SYSTEMROOT%\\System32\\inetsrv\\appcmd set site /site.name:" + EscapeArgument(name) + " /[path='/'].applicationPool:" + EscapeArgument(name); ;
+                processCommand.Arguments = "/c %SYSTEMROOT%\\System32\\inetsrv\\appcmd set site /site.name:" + EscapeArgument(name) + " /[path='/'].applicationPool:" + EscapeArgument(name);
                 process.StartInfo = processCommand;
                 process.Start();
                 output = process.StandardOutput.ReadToEnd();

@@ -128,9 +128,8 @@ namespace PelsaRel.Models
         /// </summary>
         public IEnumerable<ClientProject> GetProjectsWithExpiredCertificate()
         {
-            var toUpdateCertificate = Projects
+            return Projects
                 .Where(project => project.IsCertificateExpired());
-            return toUpdateCertificate;
         }
     }
 }
