@@ -1,4 +1,5 @@
 using PelsaRel.ApiClient.Commands;
+using PelsaRel.Constantes;
 using PelsaRel.Controllers;
 using PelsaRel.Enums;
 using PelsaRel.Functions;
@@ -98,16 +99,16 @@ namespace PelsaRel
 
         public void ValidaStatusServico()
         {
-            Server.SetUpdaterStatus(ServicesController.GetServiceState("CyviRelService"));
-            Server.SetGuardianStatus(ServicesController.GetServiceState("CyviRelGuardian"));
+            Server.SetUpdaterStatus(ServicesController.GetServiceState(ServiceNames.CYVIREL_SERVICE));
+            Server.SetGuardianStatus(ServicesController.GetServiceState(ServiceNames.CYVIREL_GUARDIAN));
             if (Server.UpdaterStatus.Equals(ServiceStates.SERVICE_PAUSED) || Server.UpdaterStatus.Equals(ServiceStates.SERVICE_STOPPED))
             {
-                ServicesController.Start("CyviRelService", "");
+                ServicesController.Start(ServiceNames.CYVIREL_SERVICE, "");
             }
 
             if (Server.GuardianStatus.Equals(ServiceStates.SERVICE_PAUSED) || Server.GuardianStatus.Equals(ServiceStates.SERVICE_STOPPED))
             {
-                ServicesController.Start("CyviRelGuardian", "");
+                ServicesController.Start(ServiceNames.CYVIREL_GUARDIAN, "");
             }
 
             ServerController.UpdateServicesStatus(Server);
@@ -203,7 +204,7 @@ namespace PelsaRel
                 if (lastVersion == "")
                 {
                     LogsCyviRel.Write(LogLevels.Information, projectName, LogTypes.Information, "ProjectIsUpdated(projectName, currentVersion) => lastVersion: EMPTY VERSION");
-                    lastVersion = "0.0.0.0";
+                    lastVersion = ProjectHandler.emptyVersion;
                 }
                 var ultimaVersaoInstalada = new Version(lastVersion);
                 LogsCyviRel.Write(LogLevels.Information, projectName, LogTypes.Information, $"ProjectIsUpdated(projectName, currentVersion) => ultimaVersaoInstalada: {ultimaVersaoInstalada}");
@@ -425,9 +426,9 @@ namespace PelsaRel
                 return;
             }
 
-            await FilesController.DownloadCertificateAsync("CertificadoSSL", "sollanix.net.pfx");
+            await FilesController.DownloadCertificateAsync(CertificateController.NOME_PROJETO, CertificateController.NOME_CERTIFICADO_SSL);
 
-            AppCmd.InstallCert("sollanix.net.pfx");
+            AppCmd.InstallCert(CertificateController.NOME_CERTIFICADO_SSL);
             foreach (ClientProject projeto in projetos)
             {
                 try
@@ -488,10 +489,10 @@ namespace PelsaRel
                 RuntimeManager.DownloadAndInstall(net8);
             }
 
-            var clientProject = "CyviRelServiceNew";
+            var clientProject = IdProjetos.Service;
             var directory = AppDomain.CurrentDomain.BaseDirectory + "Service";
-            var serviceStatus = ServicesController.GetServiceState("CyviRel_Service");
-            if (!ProjectIsUpdated(clientProject, ServicesController.GetServiceVersion("CyviRel_Service")) || serviceStatus == ServiceStates.SERVICE_NOT_INSTALLED)
+            var serviceStatus = ServicesController.GetServiceState(ServiceNames.CYVIREL_SERVICE_NEW);
+            if (!ProjectIsUpdated(clientProject, ServicesController.GetServiceVersion(ServiceNames.CYVIREL_SERVICE_NEW)) || serviceStatus == ServiceStates.SERVICE_NOT_INSTALLED)
             {
                 LogsCyviRel.Write(LogLevels.Information, clientProject, LogTypes.Information, "Removendo arquivos de atualizações passadas");
                 FilesController.Clean(PathTypes.DOWNLOAD, clientProject);
@@ -504,13 +505,13 @@ namespace PelsaRel
                 var diagnostico = FilesController.Unzip(clientProject) ? "Arquivo de atualização descompactado" : "O arquivo de atualização não foi descompactado";
                 LogsCyviRel.Write(LogLevels.Information, clientProject, LogTypes.Information, diagnostico);
                 FilesController.ReplaceFiles(clientProject, directory, Constantes.ClientProjectsTypes.GetIgnoredFilesToUpdate(clientProject));
-                ServicesController.Install("CyviRel_Service", directory);
+                ServicesController.Install(ServiceNames.CYVIREL_SERVICE_NEW, directory);
             }
 
-            clientProject = "CyviRelGuardianNew";
+            clientProject = IdProjetos.Guardian;
             directory = AppDomain.CurrentDomain.BaseDirectory + "Guardian";
-            serviceStatus = ServicesController.GetServiceState("CyviRel_Guardian");
-            if (!ProjectIsUpdated(clientProject, ServicesController.GetServiceVersion("CyviRel_Guardian")) || serviceStatus == ServiceStates.SERVICE_NOT_INSTALLED)
+            serviceStatus = ServicesController.GetServiceState(ServiceNames.CYVIREL_GUARDIAN_NEW);
+            if (!ProjectIsUpdated(clientProject, ServicesController.GetServiceVersion(ServiceNames.CYVIREL_GUARDIAN_NEW)) || serviceStatus == ServiceStates.SERVICE_NOT_INSTALLED)
             {
                 LogsCyviRel.Write(LogLevels.Information, clientProject, LogTypes.Information, "Removendo arquivos de atualizações passadas");
                 FilesController.Clean(PathTypes.DOWNLOAD, clientProject);
@@ -523,7 +524,7 @@ namespace PelsaRel
                 var diagnostico = FilesController.Unzip(clientProject) ? "Arquivo de atualização descompactado" : "O arquivo de atualização não foi descompactado";
                 LogsCyviRel.Write(LogLevels.Information, clientProject, LogTypes.Information, diagnostico);
                 FilesController.ReplaceFiles(clientProject, directory, Constantes.ClientProjectsTypes.GetIgnoredFilesToUpdate(clientProject));
-                ServicesController.Install("CyviRel_Guardian", directory);
+                ServicesController.Install(ServiceNames.CYVIREL_GUARDIAN_NEW, directory);
             }
 
             ValidaStatusServico();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Timers;
 using PelsaRel.ApiClient.Commands;
+using PelsaRel.Constantes;
 using PelsaRel.Controllers;
 using PelsaRel.Enums;
 using PelsaRel.Functions;
@@ -49,8 +50,8 @@ namespace PelsaRel
             controller = ApplicationController.Instancia;
             // Each service watches the other: CyviRelService guards CyviRelGuardian and every
             // other name guards CyviRelService.
-            serviceToGuardian = service == "CyviRelService" ? "CyviRelGuardian" : "CyviRelService";
-            updater = service == "CyviRelService";
+            serviceToGuardian = service == ServiceNames.CYVIREL_SERVICE ? ServiceNames.CYVIREL_GUARDIAN : ServiceNames.CYVIREL_SERVICE;
+            updater = service == ServiceNames.CYVIREL_SERVICE;
 
             // Installs services and brings the DLL and the guarded service up to date before any
             // timer starts.
@@ -164,7 +165,7 @@ namespace PelsaRel
                 if (UpdateDLL())
                 {
                     UpdateService();
-                    controller.UpdateDllVersion("1.16.3");
+                    controller.UpdateDllVersion(CyviRelVersion.DLL_CURRENT_VERSION);
                 }
                 if (IsHourToUpdate())
                 {
@@ -194,7 +195,7 @@ namespace PelsaRel
         {
             if (updater)
             {
-                if (!controller.ProjectIsUpdated("PelsaRel", "1.16.3"))
+                if (!controller.ProjectIsUpdated("PelsaRel", CyviRelVersion.DLL_CURRENT_VERSION))
                 {
                     LogsCyviRel.Write(LogLevels.Information, serviceToGuardian, LogTypes.Outdated);
                     controller.ProjectHandler.Update("PelsaRel", ProjectTypes.DLL);

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
+using PelsaRel.Constantes;
 using PelsaRel.Functions;
 using System.Text.RegularExpressions;
 using PelsaRel.Enums;
@@ -290,14 +291,14 @@ namespace PelsaRel
             // any other name is resolved through its registry ImagePath.
             switch (serviceName)
             {
-                case "CyviRelService":
-                    return "1.1";
-                case "CyviRelGuardian":
-                    return "1.1";
-                case "CyviRel_Guardian":
-                    return GetInstalledVersion("CyviRel_Guardian");
-                case "CyviRel_Service":
-                    return GetInstalledVersion("CyviRel_Service");
+                case ServiceNames.CYVIREL_SERVICE:
+                    return CyviRelVersion.ATUALIZADOR_SERVICE_CURRENT_VERSION;
+                case ServiceNames.CYVIREL_GUARDIAN:
+                    return CyviRelVersion.ATUALIZADOR_GUARDIAN_CURRENT_VERSION;
+                case ServiceNames.CYVIREL_GUARDIAN_NEW:
+                    return GetInstalledVersion(ServiceNames.CYVIREL_GUARDIAN_NEW);
+                case ServiceNames.CYVIREL_SERVICE_NEW:
+                    return GetInstalledVersion(ServiceNames.CYVIREL_SERVICE_NEW);
                 default:
                     string keyPath = @"SYSTEM\CurrentControlSet\Services\" + serviceName;
                     Microsoft.Win32.RegistryKey rk = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Default).OpenSubKey(keyPath);
@@ -331,13 +332,13 @@ namespace PelsaRel
 
                 switch (serviceName)
                 {
-                    case "CyviRel_Service":
+                    case ServiceNames.CYVIREL_SERVICE_NEW:
 
                         versionTxt = "CyviRelServiceVersion.txt";
                         fullPath = AppDomain.CurrentDomain.BaseDirectory + "Service\\" + versionTxt;
 
                         break;
-                    case "CyviRel_Guardian":
+                    case ServiceNames.CYVIREL_GUARDIAN_NEW:
 
                         versionTxt = "CyviRelGuardianVersion.txt";
                         fullPath = AppDomain.CurrentDomain.BaseDirectory + "Guardian\\" + versionTxt;                        

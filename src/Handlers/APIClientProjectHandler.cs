@@ -76,10 +76,10 @@ namespace PelsaRel.Handlers
                     // same condition that writes isServicePrincipalUser into the settings file.
                     if (project.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
                         if (string.IsNullOrEmpty(controller.Server.User))
-                            ServicesController.Install("OnPremisesInsideWorkerService", project.DirectoryPath, apiProject.SiteName);
+                            ServicesController.Install(ServiceNames.ONPREMISES_INSIDE_WORKER, project.DirectoryPath, apiProject.SiteName);
 
                     if (project.ProjectID.Equals(ClientProjectsTypes.INTEGRA_SERVICE.Id, StringComparison.OrdinalIgnoreCase))
-                        AppCmd.RegistraDll(Path.Combine(project.DirectoryPath, "DllFuncoes\\DLLFuncoesService.dll"));
+                        AppCmd.RegistraDll(Path.Combine(project.DirectoryPath, DllFuncoes.Diretorio));
                 }
                 else
                 {
@@ -103,8 +103,8 @@ namespace PelsaRel.Handlers
 
             // The service is removed before the site it is tied to by name.
             if (project.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
-                if (ServicesController.ServiceExists("OnPremisesInsideWorkerService", apiProject.SiteName))
-                    ServicesController.Uninstall("OnPremisesInsideWorkerService", apiProject.SiteName);
+                if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName))
+                    ServicesController.Uninstall(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName);
 
             bool validation = AppCmd.RemoveSite(apiProject.SiteName);
 
@@ -142,8 +142,8 @@ namespace PelsaRel.Handlers
             APIClientProject apiProject = (APIClientProject)project;
 
             if (project.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
-                if (ServicesController.ServiceExists("OnPremisesInsideWorkerService", apiProject.SiteName))
-                    ServicesController.Stop("OnPremisesInsideWorkerService", apiProject.SiteName);
+                if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName))
+                    ServicesController.Stop(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName);
 
             bool validation = AppCmd.StopSite(apiProject.SiteName);
 
@@ -225,8 +225,8 @@ namespace PelsaRel.Handlers
 
             // The site is stopped before its worker service.
             if (clientProject.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
-                if (ServicesController.ServiceExists("OnPremisesInsideWorkerService", apiProject.SiteName))
-                    ServicesController.Stop("OnPremisesInsideWorkerService", apiProject.SiteName);
+                if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName))
+                    ServicesController.Stop(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName);
 
             return validation;
         }
@@ -247,11 +247,11 @@ namespace PelsaRel.Handlers
                 LogsCyviRel.Write(LogLevels.Information, "CyviRelService", LogTypesService.Stop, $"Site {apiProject.SiteName} iniciado.");
 
             if (clientProject.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
-                if (ServicesController.ServiceExists("OnPremisesInsideWorkerService", apiProject.SiteName))
-                    ServicesController.Start("OnPremisesInsideWorkerService");
+                if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName))
+                    ServicesController.Start(ServiceNames.ONPREMISES_INSIDE_WORKER);
 
             if (clientProject.ProjectID.Equals(ClientProjectsTypes.INTEGRA_SERVICE.Id, StringComparison.OrdinalIgnoreCase))
-                AppCmd.RegistraDll(Path.Combine(clientProject.DirectoryPath, "DllFuncoes\\DLLFuncoesService.dll"));
+                AppCmd.RegistraDll(Path.Combine(clientProject.DirectoryPath, DllFuncoes.Diretorio));
 
             return validation;
         }
@@ -533,16 +533,16 @@ namespace PelsaRel.Handlers
 
                         // This stops the unscoped service before the site-specific one below,
                         // unlike the synchronous BeforeUpdate.
-                        if (ServicesController.ServiceExists("OnPremisesInsideWorkerService"))
-                            ServicesController.Stop("OnPremisesInsideWorkerService");
+                        if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER))
+                            ServicesController.Stop(ServiceNames.ONPREMISES_INSIDE_WORKER);
                     }
 
                     if (!(project is APIClientProject apiProject))
                         return true;
 
                     if (project.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
-                        if (ServicesController.ServiceExists("OnPremisesInsideWorkerService", apiProject.SiteName))
-                            ServicesController.Stop("OnPremisesInsideWorkerService", apiProject.SiteName);
+                        if (ServicesController.ServiceExists(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName))
+                            ServicesController.Stop(ServiceNames.ONPREMISES_INSIDE_WORKER, apiProject.SiteName);
 
                     bool validation = AppCmd.StopSite(apiProject.SiteName);
 
@@ -587,10 +587,10 @@ namespace PelsaRel.Handlers
                     // condition used at install.
                     if (project.ProjectID.Equals(ClientProjectsTypes.ONPREMISES.Id, StringComparison.OrdinalIgnoreCase))
                         if (string.IsNullOrEmpty(controller.Server.User))
-                            ServicesController.Start("OnPremisesInsideWorkerService");
+                            ServicesController.Start(ServiceNames.ONPREMISES_INSIDE_WORKER);
 
                     if (project.ProjectID.Equals(ClientProjectsTypes.INTEGRA_SERVICE.Id, StringComparison.OrdinalIgnoreCase))
-                        AppCmd.RegistraDll(Path.Combine(project.DirectoryPath, "DllFuncoes\\DLLFuncoesService.dll"));
+                        AppCmd.RegistraDll(Path.Combine(project.DirectoryPath, DllFuncoes.Diretorio));
 
                     return validation;
                 }

@@ -61,23 +61,23 @@ namespace PelsaRel.Handlers
 
                 if (projectType == ProjectTypes.SERVICEUPDATER)
                 {
-                    if (ServicesController.ServiceIsRunning("CyviRelGuardian"))
+                    if (ServicesController.ServiceIsRunning(ServiceNames.CYVIREL_GUARDIAN))
                     {
-                        ServicesController.Stop("CyviRelGuardian");
-                        ServicesController.Start("CyviRelGuardian");
+                        ServicesController.Stop(ServiceNames.CYVIREL_GUARDIAN);
+                        ServicesController.Start(ServiceNames.CYVIREL_GUARDIAN);
                     }
                     else
                     {
-                        ServicesController.Start("CyviRelGuardian");
+                        ServicesController.Start(ServiceNames.CYVIREL_GUARDIAN);
                     }
 
                     bool guardianRunning = false;
                     while (!guardianRunning)
                     {
-                        guardianRunning = ServicesController.ServiceIsRunning("CyviRelGuardian");
+                        guardianRunning = ServicesController.ServiceIsRunning(ServiceNames.CYVIREL_GUARDIAN);
                     }
 
-                    ServicesController.Stop("CyviRelService");
+                    ServicesController.Stop(ServiceNames.CYVIREL_SERVICE);
                     return;
                 }
 

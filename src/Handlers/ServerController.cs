@@ -224,7 +224,7 @@ namespace PelsaRel.Handlers
                 .AddUnits(dataBase.Unidades)
                 .SetInternal(server.Internal)
                 .SetUser(server.Internal ? server.User : string.Empty)
-                .SetDllVersion("1.16.3");
+                .SetDllVersion(CyviRelVersion.DLL_CURRENT_VERSION);
 
             var output = ApiController.Instance.ApiClient.NewServer(input);
 

@@ -253,8 +253,8 @@ namespace PelsaRel.Models
             Process process = new Process();
             ProcessStartInfo processCommand = GetProcess();
 
-            processCommand.Arguments = String.Format("/c NETSH HTTP ADD SSLCERT IPPORT=0.0.0.0:{0} CERTSTORENAME=My CERTHASH={1} APPID={{00112233-4455-6677-8899-AABBCCDDEEFF}}",
-                                                            port, GetLastHash());
+            processCommand.Arguments = String.Format("/c NETSH HTTP ADD SSLCERT IPPORT=0.0.0.0:{0} CERTSTORENAME=My CERTHASH={1} APPID={{{2}}}",
+                                                            port, GetLastHash(), CertificateController.APPID);
 
             process.StartInfo = processCommand;
             process.Start();
@@ -279,7 +279,7 @@ namespace PelsaRel.Models
             return output.Contains(actualHash);
         }
 
-        public static string GetLastHash() => ApplicationController.Instancia.ProjectHandler.GetLastVersion("CertificadoSSL");
+        public static string GetLastHash() => ApplicationController.Instancia.ProjectHandler.GetLastVersion(CertificateController.NOME_PROJETO);
 
         public static void UpdateAtualizadorForm()
         {
