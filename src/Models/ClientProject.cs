@@ -1,7 +1,7 @@
+using PelsaRel.Constantes;
 using PelsaRel.Enums;
 using PelsaRel.Models.ClientProjects;
 using System;
-using BaseProject = PelsaRel.Constantes.ClientProjectsTypes;
 
 namespace PelsaRel.Models
 {
@@ -16,7 +16,7 @@ namespace PelsaRel.Models
         public ClientProject OriginalState { get; protected set; }
         public Boolean Status { get; set; }
 
-        public Int32 Priority => BaseProject.GetType( ProjectID ).Priority;
+        public Int32 Priority => ClientProjectsTypes.GetType( ProjectID ).Priority;
 
         public virtual void SaveState()
         {
@@ -73,12 +73,12 @@ namespace PelsaRel.Models
         }
 
         public Boolean IsProjectType( ProjectTypes type )
-            => BaseProject.GetType( ProjectID ).Type.Equals( type );
+            => ClientProjectsTypes.GetType( ProjectID ).Type.Equals( type );
 
         public Boolean IsCertificateExpired()
             => (GetType().Name == nameof( APIClientProject )) && !CertificateController.IsUpdated( (this as APIClientProject).SubdomainPort );
 
         public Boolean IsDepracated()
-            => BaseProject.GetType( ProjectID )?.Deprecated ?? false;
+            => ClientProjectsTypes.GetType( ProjectID )?.Deprecated ?? false;
     }
 }
