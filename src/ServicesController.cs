@@ -314,8 +314,8 @@ namespace PelsaRel
                     if (serviceLocation.StartsWith("\""))
                         serviceLocation = Regex.Match(serviceLocation, "\"([^\"]+)\"").Groups[1].Value;                  
                     // An unquoted path may carry arguments after the executable.
-                    else if (serviceLocation.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase) > 0)
-                        serviceLocation = serviceLocation.Substring(0, serviceLocation.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase) + 4);
+                    else if (serviceLocation.IndexOf(".exe ", StringComparison.OrdinalIgnoreCase) is var exeIndex && exeIndex > 0)
+                        serviceLocation = serviceLocation.Substring(0, exeIndex + 4);
 
                     // Environment variables in the path, such as %SystemRoot%, are expanded before
                     // reading the file version.
