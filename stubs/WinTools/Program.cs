@@ -122,6 +122,13 @@ namespace WinTools
             return word?.Substring(name.Length);
         }
 
+        /// <summary>An sc.exe option, written "name=value" or "name= value"; null when it is absent.</summary>
+        private static string ScOption(List<string> words, string name)
+        {
+            var value = Option(words, name);
+            return value == "" ? words[words.FindIndex(w => w.Equals(name, StringComparison.OrdinalIgnoreCase)) + 1] : value;
+        }
+
         private static string NotFound(string kind, string name) => $"ERROR ( message:Cannot find {kind} object with identifier \"{name}\". )";
 
         private static Site FindSite(string name) => state.Sites.FirstOrDefault(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
@@ -306,11 +313,7 @@ namespace WinTools
                     var name = words[1];
                     if (state.Services.Any(s => s.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
                         return "[SC] CreateService FAILED 1073:\r\n\r\nThe specified service already exists.\r\n\r\n";
-                    var binPath = Option(words, "binpath=");
-                    if (binPath == "") binPath = words[words.FindIndex(w => w.Equals("binpath=", StringComparison.OrdinalIgnoreCase)) + 1];
-                    var displayName = Option(words, "displayname=");
-                    if (displayName == "") displayName = words[words.FindIndex(w => w.Equals("displayname=", StringComparison.OrdinalIgnoreCase)) + 1];
-                    state.Services.Add(new Service { Name = name, BinPath = binPath, Start = Option(words, "start="), DisplayName = displayName });
+                    state.Services.Add(new Service { Name = name, BinPath = ScOption(words, "binpath="), Start = Option(words, "start="), DisplayName = ScOption(words, "displayname=") });
                     return "[SC] CreateService SUCCESS\r\n";
                 case "delete":
                     var service = state.Services.FirstOrDefault(s => s.Name.Equals(words[1], StringComparison.OrdinalIgnoreCase));
